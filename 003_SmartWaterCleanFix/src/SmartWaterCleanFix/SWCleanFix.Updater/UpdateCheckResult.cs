@@ -1,0 +1,10 @@
+namespace SWCleanFix.Updater;
+
+public enum UpdateCheckState
+{
+    Disabled,
+    NotConfigured,
+    Available,
+    Rejected,
+    Unavailable
+}

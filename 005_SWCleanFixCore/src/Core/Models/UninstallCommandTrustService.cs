@@ -1,0 +1,8 @@
+using SWCleanFix.Core.Enums;
+
+namespace SWCleanFix.Core.Models;
+
+public sealed record UninstallCommandTrustResult(
+    UninstallCommandValidationStatus Status,
+    string Reason,
+    IReadOnlyList<string> Evidence);

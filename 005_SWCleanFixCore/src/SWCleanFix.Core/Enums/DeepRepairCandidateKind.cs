@@ -1,0 +1,11 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum DeepRepairCandidateKind
+{
+    MissingUninstaller,
+    MsiCacheMissing,
+    InventoryConflict,
+    OrphanService,
+    LockedFile,
+    Unknown
+}

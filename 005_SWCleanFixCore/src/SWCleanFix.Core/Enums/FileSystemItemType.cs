@@ -1,0 +1,7 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum FileSystemItemType
+{
+    File,
+    Directory
+}

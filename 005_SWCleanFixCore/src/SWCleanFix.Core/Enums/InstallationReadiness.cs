@@ -1,0 +1,9 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum InstallationReadiness
+{
+    Ready,
+    Warning,
+    Blocked,
+    Unknown
+}

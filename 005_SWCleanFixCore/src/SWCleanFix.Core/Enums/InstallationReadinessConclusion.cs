@@ -1,0 +1,9 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum InstallationReadinessConclusion
+{
+    Ready,
+    ReadyAfterReboot,
+    Blocked,
+    ManualReviewRequired
+}

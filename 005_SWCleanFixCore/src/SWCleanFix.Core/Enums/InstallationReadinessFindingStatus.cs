@@ -1,0 +1,10 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum InstallationReadinessFindingStatus
+{
+    Clear,
+    Preserved,
+    RebootRequired,
+    Blocked,
+    ManualReview
+}

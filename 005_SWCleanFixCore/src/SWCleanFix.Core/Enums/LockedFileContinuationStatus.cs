@@ -1,0 +1,12 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum LockedFileContinuationStatus
+{
+    Created,
+    WaitingForReboot,
+    Resuming,
+    Validating,
+    Completed,
+    Blocked,
+    Failed
+}

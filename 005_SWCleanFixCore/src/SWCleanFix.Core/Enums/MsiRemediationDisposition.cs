@@ -1,0 +1,13 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum MsiRemediationDisposition
+{
+    HealthyNoAction,
+    SupportedRepair,
+    SupportedUninstall,
+    SourceRequired,
+    RegularUninstallFirst,
+    ManualReview,
+    Preserve,
+    Blocked
+}

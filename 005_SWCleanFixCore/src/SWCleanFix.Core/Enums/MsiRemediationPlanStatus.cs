@@ -1,0 +1,8 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum MsiRemediationPlanStatus
+{
+    Ready,
+    NoActionRequired,
+    Blocked
+}

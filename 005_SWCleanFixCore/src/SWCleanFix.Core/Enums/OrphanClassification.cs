@@ -1,0 +1,9 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum OrphanClassification
+{
+    ConfirmedOrphan,
+    LikelyOrphan,
+    Uncertain,
+    NotOrphan
+}

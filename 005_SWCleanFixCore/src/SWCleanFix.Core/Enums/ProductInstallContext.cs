@@ -1,0 +1,9 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum ProductInstallContext
+{
+    Unknown,
+    Machine,
+    UserManaged,
+    UserUnmanaged
+}

@@ -1,0 +1,11 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum ProductState
+{
+    Unknown,
+    Advertised,
+    Absent,
+    Installed,
+    Broken,
+    Residual
+}

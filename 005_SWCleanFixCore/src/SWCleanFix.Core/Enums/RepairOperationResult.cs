@@ -1,0 +1,11 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum RepairOperationResult
+{
+    Pending,
+    InProgress,
+    Success,
+    Skipped,
+    Failed,
+    Cancelled
+}

@@ -1,0 +1,11 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum RepairRollbackStatus
+{
+    NotSupported,
+    NotStarted,
+    InProgress,
+    Succeeded,
+    SucceededWithConflictPath,
+    Failed
+}

@@ -1,0 +1,10 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum ResidualExecutionOutcome
+{
+    Succeeded,
+    Skipped,
+    Failed,
+    Protected,
+    WaitingForReboot
+}

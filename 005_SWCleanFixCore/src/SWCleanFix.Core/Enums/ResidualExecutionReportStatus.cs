@@ -1,0 +1,9 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum ResidualExecutionReportStatus
+{
+    Passed,
+    CompletedWithIssues,
+    Blocked,
+    Failed
+}

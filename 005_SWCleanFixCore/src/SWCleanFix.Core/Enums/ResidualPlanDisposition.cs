@@ -1,0 +1,10 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum ResidualPlanDisposition
+{
+    Clean,
+    Quarantine,
+    ManualReview,
+    Preserve,
+    Blocked
+}

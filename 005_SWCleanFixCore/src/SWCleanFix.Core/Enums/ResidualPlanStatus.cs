@@ -1,0 +1,7 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum ResidualPlanStatus
+{
+    Ready,
+    Blocked
+}

@@ -1,0 +1,14 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum ResidualTargetKind
+{
+    File,
+    Directory,
+    RegistryKey,
+    Service,
+    Process,
+    Shortcut,
+    StartupItem,
+    TemporaryFile,
+    InstallationRecord
+}

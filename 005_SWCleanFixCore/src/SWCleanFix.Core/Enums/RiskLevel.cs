@@ -1,0 +1,10 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum RiskLevel
+{
+    None,
+    Low,
+    Medium,
+    High,
+    Critical
+}

@@ -1,0 +1,9 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum UninstallCommandSource
+{
+    None,
+    QuietUninstallString,
+    UninstallString,
+    MsiProductCode
+}

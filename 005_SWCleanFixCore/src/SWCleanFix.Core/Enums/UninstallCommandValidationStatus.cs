@@ -1,0 +1,9 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum UninstallCommandValidationStatus
+{
+    Valid,
+    RequiresExternalTrustVerification,
+    Missing,
+    Rejected
+}

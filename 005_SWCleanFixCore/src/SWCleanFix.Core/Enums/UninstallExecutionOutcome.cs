@@ -1,0 +1,9 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum UninstallExecutionOutcome
+{
+    Succeeded,
+    Failed,
+    Cancelled,
+    RebootRequired
+}

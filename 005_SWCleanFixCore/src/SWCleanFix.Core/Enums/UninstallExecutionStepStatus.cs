@@ -1,0 +1,12 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum UninstallExecutionStepStatus
+{
+    Pending,
+    Running,
+    Succeeded,
+    AlreadyAbsent,
+    Failed,
+    Cancelled,
+    RebootRequired
+}

@@ -1,0 +1,9 @@
+namespace SWCleanFix.Core.Enums;
+
+public enum UninstallPlanDisposition
+{
+    Include,
+    Preserve,
+    ManualReview,
+    Blocked
+}

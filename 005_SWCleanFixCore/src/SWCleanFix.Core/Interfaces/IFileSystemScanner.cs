@@ -1,0 +1,10 @@
+using SWCleanFix.Core.Models;
+
+namespace SWCleanFix.Core.Interfaces;
+
+public interface IFileSystemScanner
+{
+    Task<ModuleResult<IReadOnlyList<FileSystemItem>>> ScanAsync(
+        IReadOnlyCollection<InstalledProduct> products,
+        CancellationToken cancellationToken);
+}

@@ -1,0 +1,8 @@
+using SWCleanFix.Core.Models;
+
+namespace SWCleanFix.Core.Interfaces;
+
+public interface IRegistryScanner
+{
+    Task<ModuleResult<IReadOnlyList<RegistryItem>>> ScanAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,8 @@
+using SWCleanFix.Core.Models;
+
+namespace SWCleanFix.Core.Interfaces;
+
+public interface IServiceScanner
+{
+    Task<ModuleResult<IReadOnlyList<ServiceItem>>> ScanAsync(CancellationToken cancellationToken);
+}

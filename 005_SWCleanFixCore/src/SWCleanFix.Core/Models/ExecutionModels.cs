@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+namespace SWCleanFix.Core.Models;
+
+public sealed record SystemRestorePointResult(
+    string TaskId,
+    string OperationId,
+    bool Created,
+    string Message);
+
+public sealed record CommandExecutionRequest(
+    string FileName,
+    IReadOnlyList<string> Arguments,
+    System.TimeSpan Timeout);
+
+public sealed record CommandExecutionResult(
+    int ExitCode,
+    string StandardOutput,
+    string StandardError,
+    bool TimedOut);

@@ -1,0 +1,6 @@
+namespace SWCleanFix.Core.Models;
+
+public sealed record ScanProgress(
+    int Percentage,
+    string Module,
+    string Message);

@@ -1,0 +1,3 @@
+namespace SWCleanFix.Core.Models;
+
+public sealed record SystemRestorePointRequest(string RuleId);

@@ -1,0 +1,6 @@
+namespace SWCleanFix.Core.Models;
+
+public sealed record ProtectedInventoryEntry(
+    string Category,
+    string Identity,
+    string Fingerprint);
