@@ -23,7 +23,7 @@ public sealed class DeepRepairExecutionGate
         var blockers = new List<string>();
         var plan = request.Plan;
         var confirmation = request.Confirmation;
-        if (plan.Status != DeepRepairExecutionPlanStatus.WaitingForConfirmation || plan.Items.Count == 0)
+        if (plan.Status != DeepRepairExecutionPlanStatus.ReadyForConfirmation || plan.Items.Count == 0)
             blockers.Add("执行计划未处于等待确认状态。");
         if (!DeepRepairExecutionPlanIntegrity.FixedHashEquals(plan.Fingerprint, DeepRepairExecutionPlanIntegrity.ComputeFingerprint(plan)))
             blockers.Add("执行计划完整性指纹无效。");
@@ -51,7 +51,7 @@ public sealed class DeepRepairExecutionGate
             RemediationRequest = request.CurrentRemediationRequest,
             SelectedCandidateIds = plan.Items.Select(item => item.CandidateId).ToArray()
         });
-        if (rebuilt.Status != DeepRepairExecutionPlanStatus.WaitingForConfirmation || !DeepRepairExecutionPlanIntegrity.FixedHashEquals(plan.Fingerprint, rebuilt.Fingerprint))
+        if (rebuilt.Status != DeepRepairExecutionPlanStatus.ReadyForConfirmation || !DeepRepairExecutionPlanIntegrity.FixedHashEquals(plan.Fingerprint, rebuilt.Fingerprint))
             blockers.Add("执行时重新生成的不可变计划与已确认计划不一致。");
 
         ValidateCurrentItems(plan, currentMsi, blockers);
@@ -85,7 +85,7 @@ public sealed class DeepRepairExecutionGate
             var matches = current.Items.Where(candidate => string.Equals(candidate.CandidateId, planned.CandidateId, StringComparison.Ordinal)).Take(2).ToArray();
             if (matches.Length != 1) { blockers.Add("执行时选择项缺失或编号重复：" + planned.CandidateId); continue; }
             var candidate = matches[0];
-            var expected = planned.Action == DeepRepairExecutionAction.Repair ? MsiRemediationDisposition.SupportedRepair : MsiRemediationDisposition.SupportedUninstall;
+            var expected = planned.Action == DeepRepairExecutionAction.MsiRepair ? MsiRemediationDisposition.SupportedRepair : MsiRemediationDisposition.SupportedUninstall;
             if (!candidate.CommandEligible || candidate.Disposition != expected || !string.Equals(candidate.RuleId, planned.RuleId, StringComparison.Ordinal) || !string.Equals(candidate.ProductCode, planned.ProductCode, StringComparison.OrdinalIgnoreCase) || !string.Equals(candidate.DetectedVersion, planned.TargetVersion, StringComparison.OrdinalIgnoreCase))
                 blockers.Add("执行时选择项身份或资格已变化：" + planned.CandidateId);
         }

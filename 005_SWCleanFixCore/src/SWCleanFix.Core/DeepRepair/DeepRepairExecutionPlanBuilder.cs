@@ -41,15 +41,15 @@ public sealed class DeepRepairExecutionPlanBuilder
             if (!candidate.CommandEligible || candidate.Disposition is not (MsiRemediationDisposition.SupportedRepair or MsiRemediationDisposition.SupportedUninstall)) { blockers.Add("选择项没有执行资格：" + candidateId); continue; }
             if (string.IsNullOrWhiteSpace(candidate.RuleId)) { blockers.Add("选择项缺少 RuleId：" + candidateId); continue; }
             if (!string.Equals(candidate.DetectedVersion, request.TargetVersion, StringComparison.OrdinalIgnoreCase)) { blockers.Add("选择项不属于目标版本 " + request.TargetVersion + "：" + candidateId); continue; }
-            var action = candidate.Disposition == MsiRemediationDisposition.SupportedRepair ? DeepRepairExecutionAction.Repair : DeepRepairExecutionAction.Uninstall;
+            var action = candidate.Disposition == MsiRemediationDisposition.SupportedRepair ? DeepRepairExecutionAction.MsiRepair : DeepRepairExecutionAction.MsiUninstall;
             items.Add(new DeepRepairExecutionPlanItem(DeepRepairExecutionPlanIntegrity.OperationId(candidate, action), candidate.CandidateId, candidate.RuleId, candidate.DisplayName, request.TargetVersion, candidate.ProductCode ?? string.Empty, candidate.InstallContext, action, RiskLevel.Critical, candidate.Evidence));
         }
 
         var blockerArray = blockers.Distinct(StringComparer.Ordinal).ToArray();
         if (blockerArray.Length > 0) items.Clear();
-        var status = blockerArray.Length == 0 ? DeepRepairExecutionPlanStatus.WaitingForConfirmation : DeepRepairExecutionPlanStatus.Blocked;
+        var status = blockerArray.Length == 0 ? DeepRepairExecutionPlanStatus.ReadyForConfirmation : DeepRepairExecutionPlanStatus.Blocked;
         var fingerprint = DeepRepairExecutionPlanIntegrity.ComputeFingerprint(request.TargetVersion, request.AuthorizedMachineName, request.EvidenceFingerprint, msiPlan.Fingerprint, status, items, blockerArray);
-        var required = status == DeepRepairExecutionPlanStatus.WaitingForConfirmation ? DeepRepairExecutionPlanIntegrity.RequiredConfirmation(request.TargetVersion, fingerprint) : string.Empty;
+        var required = status == DeepRepairExecutionPlanStatus.ReadyForConfirmation ? DeepRepairExecutionPlanIntegrity.RequiredConfirmation(request.TargetVersion, fingerprint) : string.Empty;
         return new DeepRepairExecutionPlan(request.TargetVersion, request.AuthorizedMachineName, request.EvidenceFingerprint, msiPlan.Fingerprint, fingerprint, required, status, items, blockerArray);
     }
 }

@@ -108,7 +108,7 @@ public sealed class DeepRepairExecutionReviewSession
             RemediationRequest = _package.RemediationRequest,
             SelectedCandidateIds = _selectedCandidateIds.ToArray(),
         });
-        if (plan.Status != DeepRepairExecutionPlanStatus.Ready)
+        if (plan.Status != DeepRepairExecutionPlanStatus.ReadyForConfirmation)
         {
             throw new InvalidOperationException(string.Join("；", plan.Blockers));
         }

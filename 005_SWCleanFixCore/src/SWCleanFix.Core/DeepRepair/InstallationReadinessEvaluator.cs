@@ -45,7 +45,7 @@ public sealed class InstallationReadinessEvaluator
         var conclusion = blockers.Count > 0
             ? InstallationReadinessConclusion.Blocked
             : manual.Length > 0 || request.UncertainItemCount > 0
-                ? InstallationReadinessConclusion.NeedsManualReview
+                ? InstallationReadinessConclusion.ManualReviewRequired
                 : request.RebootPending
                     ? InstallationReadinessConclusion.ReadyAfterReboot
                     : InstallationReadinessConclusion.Ready;

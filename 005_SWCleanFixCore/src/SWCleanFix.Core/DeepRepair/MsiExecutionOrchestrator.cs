@@ -228,7 +228,7 @@ public sealed class MsiExecutionOrchestrator : IMsiExecutionOrchestrator, IDispo
         string installerLogPath)
     {
         var msiExec = Path.Combine(Environment.SystemDirectory, "msiexec.exe");
-        var modeArgument = planned.Action == DeepRepairExecutionAction.SupportedRepair ? "/fa" : "/x";
+        var modeArgument = planned.Action == DeepRepairExecutionAction.MsiRepair ? "/fa" : "/x";
         string[] expectedArguments =
         [
             modeArgument,

@@ -18,7 +18,7 @@ public sealed partial class MsiRemediationCommandPolicy
     {
         ArgumentNullException.ThrowIfNull(item);
         if (!item.CommandEligible || item.Disposition is not (
-                MsiRemediationDisposition.SupportedRepair or MsiRemediationDisposition.Uninstall))
+                MsiRemediationDisposition.SupportedRepair or MsiRemediationDisposition.SupportedUninstall))
         {
             throw new InvalidOperationException("该 MSI 项没有通过受支持命令生成门禁。");
         }

@@ -24,7 +24,7 @@ public sealed partial class MsiRemediationEvaluator
             TargetVersion = request.TargetVersion,
             Status = globalBlockers.Count > 0
                 ? MsiRemediationPlanStatus.Blocked
-                : repairCount + uninstallCount > 0 ? MsiRemediationPlanStatus.Ready : MsiRemediationPlanStatus.NoAction,
+                : repairCount + uninstallCount > 0 ? MsiRemediationPlanStatus.Ready : MsiRemediationPlanStatus.NoActionRequired,
             Fingerprint = Fingerprint(request),
             CommandGenerationAllowed = globalBlockers.Count == 0 && repairCount + uninstallCount > 0,
             RepairCount = repairCount,
@@ -113,7 +113,7 @@ public sealed partial class MsiRemediationEvaluator
             return (MsiRemediationDisposition.Blocked, "LocalPackage 标记为存在，但缓存路径未完成绝对路径、存在性和重解析点验证。");
         }
 
-        if (candidate.InstallState == ProductState.Installed && candidate.Intent == MsiRemediationIntent.None)
+        if (candidate.InstallState == ProductState.Installed && candidate.Intent == MsiRemediationIntent.DiagnoseOnly)
         {
             return (MsiRemediationDisposition.HealthyNoAction, "MSI 登记、机器上下文和 LocalPackage 完整，当前不需要深度修复。");
         }

@@ -11,5 +11,6 @@ public enum IssueCategory
     OtherDassaultSoftware,
     RebootRequired,
     InstallationBlocker,
-    ManualReview
+    ManualReview,
+    HomeFolder
 }

@@ -7,5 +7,7 @@ public enum ProductState
     Absent,
     Installed,
     Broken,
-    Residual
+    Residual,
+    PartiallyConfigured,
+    UpgradeReferenced
 }

@@ -7,5 +7,8 @@ public enum RepairOperationResult
     Success,
     Skipped,
     Failed,
-    Cancelled
+    Cancelled,
+    BackupFailed,
+    RiskBlocked,
+    ConfirmationRequired
 }

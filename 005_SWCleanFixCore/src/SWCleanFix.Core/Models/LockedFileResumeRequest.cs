@@ -36,7 +36,7 @@ public sealed record MsiRemediationCandidate
     public bool UninstallSupported { get; init; }
     public bool RegularUninstallAttempted { get; init; }
     public bool RegularUninstallFailed { get; init; }
-    public MsiRemediationIntent Intent { get; init; } = MsiRemediationIntent.NotApplicable;
+    public MsiRemediationIntent Intent { get; init; } = MsiRemediationIntent.DiagnoseOnly;
     public bool RuleMatched { get; init; }
     public bool EvidenceComplete { get; init; }
     public bool IsProtected { get; init; }

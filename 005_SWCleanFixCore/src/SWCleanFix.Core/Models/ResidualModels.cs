@@ -11,7 +11,7 @@ public sealed record ResidualCandidate
     public string Target { get; init; } = string.Empty;
     public ResidualTargetKind Kind { get; init; }
     public string? DetectedVersion { get; init; }
-    public RiskLevel RiskLevel { get; init; } = RiskLevel.Special;
+    public RiskLevel RiskLevel { get; init; } = RiskLevel.High;
     public bool RuleMatched { get; init; }
     public bool EvidenceComplete { get; init; }
     public bool HasExactTargetVersionEvidence { get; init; }

@@ -13,6 +13,6 @@ public static class RepairRollbackPolicy
                 || string.Equals(item.Metadata.GetValueOrDefault("targetMoved"), bool.TrueString, StringComparison.OrdinalIgnoreCase)))
             .ToArray();
         return modified.Length > 0 && modified.All(item =>
-            item.RollbackStatus is RepairRollbackStatus.RolledBack or RepairRollbackStatus.AlreadyPresent);
+            item.RollbackStatus is RepairRollbackStatus.Succeeded or RepairRollbackStatus.SucceededWithConflictPath);
     }
 }

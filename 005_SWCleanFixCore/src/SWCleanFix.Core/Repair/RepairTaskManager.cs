@@ -147,7 +147,7 @@ public sealed class RepairTaskManager : IRepairTaskManager
                 Result = RepairOperationResult.Pending,
                 RollbackSupported = request.RollbackSupported,
                 RollbackStatus = request.RollbackSupported
-                    ? RepairRollbackStatus.NotAttempted
+                    ? RepairRollbackStatus.NotStarted
                     : RepairRollbackStatus.NotSupported,
                 Metadata = request.Metadata is null
                     ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)

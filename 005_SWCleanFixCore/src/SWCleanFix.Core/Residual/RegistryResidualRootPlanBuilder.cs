@@ -39,7 +39,7 @@ public sealed partial class RegistryResidualRootPlanBuilder
             var members = group.ToArray();
             var anchor = members.FirstOrDefault(item => string.Equals(item.Candidate.Target, group.Key.Target, StringComparison.OrdinalIgnoreCase));
             var executable = !group.Key.IsSensitive && anchor.Candidate is not null && members.All(item =>
-                item.Item.Classification == ClassificationValue.Residual &&
+                item.Item.Classification == OrphanClassification.ConfirmedOrphan &&
                 item.Candidate.RuleMatched &&
                 item.Candidate.EvidenceComplete &&
                 item.Candidate.HasExactTargetVersionEvidence &&
@@ -51,8 +51,8 @@ public sealed partial class RegistryResidualRootPlanBuilder
                 !item.Candidate.IsOtherDassaultSoftware &&
                 !item.Candidate.IsProtectedRoot &&
                 item.Candidate.PathBoundaryValidated);
-            var disposition = group.Key.IsSensitive ? ResidualPlanDisposition.ProtectedByDefault :
-                executable && globalBlockers.Count == 0 ? ResidualPlanDisposition.ConditionallyExecutable : ResidualPlanDisposition.Quarantine;
+            var disposition = group.Key.IsSensitive ? ResidualPlanDisposition.Preserve :
+                executable && globalBlockers.Count == 0 ? ResidualPlanDisposition.Quarantine : ResidualPlanDisposition.Blocked;
             var reason = group.Key.IsSensitive ? "许可证订阅树属于敏感数据，固定保护并排除在清理之外。" :
                 executable ? "目标产品不存在，根键及全部子键归属、版本、规则、边界和备份前置条件完整。" :
                 anchor.Candidate is null ? "扫描结果缺少根键自身证据，禁止仅凭子键执行。" : "根树中至少一个候选未通过归属、版本、证据或保护门禁。";
@@ -62,10 +62,10 @@ public sealed partial class RegistryResidualRootPlanBuilder
         }
 
         if (candidateRoots.Count == 0) globalBlockers.Add("没有发现可归并的目标版本注册表候选。");
-        if (roots.All(item => item.Disposition != ResidualPlanDisposition.ConditionallyExecutable) && globalBlockers.Count == 0) globalBlockers.Add("没有可执行的目标版本注册表根树。");
+        if (roots.All(item => item.Disposition != ResidualPlanDisposition.Quarantine) && globalBlockers.Count == 0) globalBlockers.Add("没有可执行的目标版本注册表根树。");
         globalBlockers = globalBlockers.Distinct(StringComparer.Ordinal).ToList();
-        if (globalBlockers.Count > 0) roots = roots.Select(item => item.Disposition == ResidualPlanDisposition.ConditionallyExecutable ? item with { Disposition = ResidualPlanDisposition.Blocked } : item).ToList();
-        return new RegistryResidualRootPlan(targetVersion, globalBlockers.Count == 0 ? ResidualPlanStatus.Executable : ResidualPlanStatus.Blocked, globalBlockers, roots);
+        if (globalBlockers.Count > 0) roots = roots.Select(item => item.Disposition == ResidualPlanDisposition.Quarantine ? item with { Disposition = ResidualPlanDisposition.Blocked } : item).ToList();
+        return new RegistryResidualRootPlan(targetVersion, globalBlockers.Count == 0 ? ResidualPlanStatus.Ready : ResidualPlanStatus.Blocked, globalBlockers, roots);
     }
 
     public static bool IsApprovedExecutionRoot(string targetVersion, RegistryHiveTarget hive, RegistryViewTarget view, string keyPath)
@@ -86,7 +86,7 @@ public sealed partial class RegistryResidualRootPlanBuilder
         if (hive is null) return false;
         var path = parts[2].Replace('/', '\\').Trim().Trim('\\');
         var roots = new List<RootIdentity>();
-        if (hive == RegistryHiveTarget.CurrentUser && view == RegistryViewTarget.Universal)
+        if (hive == RegistryHiveTarget.CurrentUser && view == RegistryViewTarget.Default)
         {
             roots.Add(new(hive.Value, view, $"Software\\SolidWorks\\IM\\{targetVersion}", false));
             roots.Add(new(hive.Value, view, $"Software\\SolidWorks\\SOLIDWORKS {targetVersion}", false));

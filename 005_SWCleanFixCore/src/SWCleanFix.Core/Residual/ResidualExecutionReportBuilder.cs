@@ -18,12 +18,12 @@ public sealed class ResidualExecutionReportBuilder
 
         var failed = Count(request, ResidualExecutionOutcome.Failed);
         var status = validationErrors.Count > 0
-            ? ResidualExecutionReportStatus.Invalid
+            ? ResidualExecutionReportStatus.Failed
             : request.Plan.Status == ResidualPlanStatus.Blocked
-                ? ResidualExecutionReportStatus.NotExecuted
+                ? ResidualExecutionReportStatus.Blocked
                 : failed == 0 && !request.Results.Any(static item => item.Outcome == ResidualExecutionOutcome.Skipped)
-                    ? ResidualExecutionReportStatus.Completed
-                    : ResidualExecutionReportStatus.IncompleteOrFailed;
+                    ? ResidualExecutionReportStatus.Passed
+                    : ResidualExecutionReportStatus.CompletedWithIssues;
 
         return new ResidualExecutionReport
         {

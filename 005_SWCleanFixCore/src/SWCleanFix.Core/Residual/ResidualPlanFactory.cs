@@ -31,7 +31,7 @@ public sealed partial class ResidualPlanFactory
         var targetPresent = installedProducts.Any(item => string.Equals(item.DetectedSolidWorksVersion, targetVersion, StringComparison.OrdinalIgnoreCase));
 
         var candidates = scan.Issues
-            .Where(item => item.Category is IssueCategory.Folder or IssueCategory.UserData or IssueCategory.HomeFolder or IssueCategory.RegistryResidue or IssueCategory.SharedComponent)
+            .Where(item => item.Category is IssueCategory.FileSystemResidue or IssueCategory.ProtectedUserData or IssueCategory.HomeFolder or IssueCategory.RegistryResidue or IssueCategory.SharedComponent)
             .Where(item => string.IsNullOrWhiteSpace(item.Version) || string.Equals(item.Version, targetVersion, StringComparison.OrdinalIgnoreCase))
             .Select(item => ToCandidate(item, scan, installedProducts, targetVersion, targetPresent))
             .GroupBy(item => item.Id, StringComparer.OrdinalIgnoreCase)
@@ -58,10 +58,10 @@ public sealed partial class ResidualPlanFactory
         var registryItem = scan.RegistryItems.FirstOrDefault(item => RegistryIdentityEquals(item, issue.Name));
         var kind = issue.Category == IssueCategory.RegistryResidue
             ? ResidualTargetKind.RegistryKey
-            : fileItem?.ItemType == FileSystemItemType.File ? ResidualTargetKind.File : ResidualTargetKind.Folder;
+            : fileItem?.ItemType == FileSystemItemType.File ? ResidualTargetKind.File : ResidualTargetKind.Directory;
         var rule = issue.Evidence.FirstOrDefault(value => RuleIdPattern().IsMatch(value.Trim()))
             ?? RegistryRuleId(registryItem);
-        var isPathRule = kind is ResidualTargetKind.Folder or ResidualTargetKind.File
+        var isPathRule = kind is ResidualTargetKind.Directory or ResidualTargetKind.File
             && rule.StartsWith("SW-FOLDER-", StringComparison.OrdinalIgnoreCase);
         var isRegistryRule = kind == ResidualTargetKind.RegistryKey
             && rule.StartsWith("SW-REG-", StringComparison.OrdinalIgnoreCase);
@@ -97,8 +97,8 @@ public sealed partial class ResidualPlanFactory
             IsProtectedRoot = IsExactProtectedRoot(issue.Name, kind),
             PathBoundaryValidated = kind == ResidualTargetKind.RegistryKey ? RegistryBoundaryValid(registryItem) : Path.IsPathFullyQualified(issue.Name),
             BackupRequired = true,
-            BackupCapabilityAvailable = kind is ResidualTargetKind.Folder or ResidualTargetKind.File,
-            RollbackSupported = kind is ResidualTargetKind.Folder or ResidualTargetKind.File,
+            BackupCapabilityAvailable = kind is ResidualTargetKind.Directory or ResidualTargetKind.File,
+            RollbackSupported = kind is ResidualTargetKind.Directory or ResidualTargetKind.File,
             Evidence = issue.Evidence.ToList()
         };
     }

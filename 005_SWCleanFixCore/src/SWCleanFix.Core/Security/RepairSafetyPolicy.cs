@@ -27,7 +27,7 @@ public sealed class RepairSafetyPolicy : IRepairSafetyPolicy
             throw new InvalidOperationException("保护数据、共享组件、其他 Dassault 软件或归属不确定项目禁止进入隔离。 ");
         }
 
-        if (request.RiskLevel is RiskLevel.Protected or RiskLevel.Uncertain)
+        if (request.RiskLevel is RiskLevel.Critical or RiskLevel.High)
         {
             throw new InvalidOperationException($"风险等级 {request.RiskLevel} 的项目禁止自动进入隔离。 ");
         }

@@ -10,14 +10,14 @@ public sealed record MsiRemediationRequest
     public bool Phase4Completed { get; init; }
 
     public bool RuleLibraryHealthy { get; init; }
-    public bool CriticalScanComplete { get; init; }
+    public bool CriticalScanComplete { get; set; }
 
-    public bool RebootPending { get; init; }
-    public bool IsAdministrator { get; init; }
+    public bool RebootPending { get; set; }
+    public bool IsAdministrator { get; set; }
 
-    public bool IsVirtualMachine { get; init; }
-    public bool PhysicalMachineExecutionApproved { get; init; }
-    public bool MsiexecTrusted { get; init; }
+    public bool IsVirtualMachine { get; set; }
+    public bool PhysicalMachineExecutionApproved { get; set; }
+    public bool MsiexecTrusted { get; set; }
     public IReadOnlyList<MsiRemediationCandidate> Candidates { get; init; }
         = Array.Empty<MsiRemediationCandidate>();
 }

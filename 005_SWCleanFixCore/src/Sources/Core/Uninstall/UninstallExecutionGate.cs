@@ -107,7 +107,7 @@ public sealed class UninstallExecutionGate : IUninstallExecutionGate
         }
 
         if (executionItems.Any(item =>
-            item.Command.ValidationStatus != UninstallCommandValidationStatus.Verified ||
+            item.Command.ValidationStatus != UninstallCommandValidationStatus.Valid ||
             item.Command.Source == UninstallCommandSource.None ||
             string.IsNullOrWhiteSpace(item.Command.ExecutablePath) ||
             !Path.IsPathFullyQualified(item.Command.ExecutablePath)))

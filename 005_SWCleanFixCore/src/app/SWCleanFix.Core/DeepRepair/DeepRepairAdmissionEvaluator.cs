@@ -30,7 +30,7 @@ public sealed class DeepRepairAdmissionEvaluator
             Status = globallyBlocked
                 ? DeepRepairAdmissionStatus.Blocked
                 : eligibleCount > 0
-                    ? DeepRepairAdmissionStatus.DiagnosisAvailable
+                    ? DeepRepairAdmissionStatus.ReadyForDiagnosis
                     : DeepRepairAdmissionStatus.NoEligibleCandidates,
             Fingerprint = Fingerprint(request),
             WriteActionsAllowed = false,
