@@ -54,7 +54,7 @@ public sealed partial class JsonRuleProvider : IRuleProvider
                        || normalizedName.Contains("DraftSight", StringComparison.OrdinalIgnoreCase)
                        || normalizedName.Contains("3DEXPERIENCE", StringComparison.OrdinalIgnoreCase);
         return new ProductRuleDecision(false, dassault, dassault ? "其他 Dassault 软件" : null, DetectVersion(version, name), false, dassault,
-            dassault ? RiskLevel.High : RiskLevel.Low, dassault ? RecommendedAction.Preserve : RecommendedAction.Skip,
+            dassault ? RiskLevel.High : RiskLevel.Low, dassault ? RecommendedAction.Preserve : RecommendedAction.None,
             dassault ? ["发布者或产品名称表明它属于 Dassault，但未匹配 SOLIDWORKS 明确规则"] : []);
     }
 
@@ -72,7 +72,7 @@ public sealed partial class JsonRuleProvider : IRuleProvider
         var likelySolidWorks = expanded.Contains("SOLIDWORKS", StringComparison.OrdinalIgnoreCase);
         var likelyDassault = expanded.Contains("Dassault Systemes", StringComparison.OrdinalIgnoreCase);
         return new ProductRuleDecision(false, likelyDassault, likelySolidWorks ? "无法确认的 SOLIDWORKS 路径" : likelyDassault ? "其他 Dassault 软件" : null, DetectVersion(path), false, likelyDassault,
-            likelySolidWorks || likelyDassault ? RiskLevel.High : RiskLevel.Low, likelySolidWorks || likelyDassault ? RecommendedAction.Review : RecommendedAction.Skip,
+            likelySolidWorks || likelyDassault ? RiskLevel.High : RiskLevel.Low, likelySolidWorks || likelyDassault ? RecommendedAction.Review : RecommendedAction.None,
             likelySolidWorks || likelyDassault ? ["路径包含相关名称，但未匹配明确目录规则；不可自动处理"] : []);
     }
 
@@ -80,7 +80,7 @@ public sealed partial class JsonRuleProvider : IRuleProvider
     {
         var rule = _processes.FirstOrDefault(item => string.Equals(item.ExecutableName, processName, StringComparison.OrdinalIgnoreCase));
         if (rule is null)
-            return new ProductRuleDecision(false, false, null, DetectVersion(executablePath), false, false, RiskLevel.Low, RecommendedAction.Skip, []);
+            return new ProductRuleDecision(false, false, null, DetectVersion(executablePath), false, false, RiskLevel.Low, RecommendedAction.None, []);
         return Decision(true, true, rule.Product, DetectVersion(executablePath), false, false, RiskLevel.Medium, RecommendedAction.Review, rule.RuleId, $"进程名精确匹配：{processName}");
     }
 
@@ -88,7 +88,7 @@ public sealed partial class JsonRuleProvider : IRuleProvider
     {
         var rule = _services.FirstOrDefault(item => item.NamePatterns.Any(pattern => WildcardMatch(serviceName, pattern) || WildcardMatch(displayName, pattern)));
         if (rule is null)
-            return new ProductRuleDecision(false, false, null, DetectVersion(displayName, executablePath), false, false, RiskLevel.Low, RecommendedAction.Skip, []);
+            return new ProductRuleDecision(false, false, null, DetectVersion(displayName, executablePath), false, false, RiskLevel.Low, RecommendedAction.None, []);
         return Decision(true, true, rule.Product, DetectVersion(displayName, executablePath), rule.IsShared, rule.IsShared, rule.IsShared ? RiskLevel.High : RiskLevel.Medium, rule.IsShared ? RecommendedAction.Preserve : RecommendedAction.Review, rule.RuleId, $"服务名匹配：{displayName}");
     }
 

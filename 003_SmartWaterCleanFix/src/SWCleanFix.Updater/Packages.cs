@@ -15,6 +15,25 @@ public sealed class RulePackageManifest
     public string Signature { get; set; } = string.Empty;
 }
 
+public sealed class UpdateFileEntry
+{
+    public string Path { get; set; } = string.Empty;
+    public long Size { get; set; }
+    public string Sha256 { get; set; } = string.Empty;
+}
+
+public sealed class TrustedUpdateKey
+{
+    public string KeyId { get; set; } = string.Empty;
+    public string PublicKeyPem { get; set; } = string.Empty;
+}
+
+public sealed class TrustedUpdateKeyFile
+{
+    public int SchemaVersion { get; set; }
+    public List<TrustedUpdateKey> Keys { get; set; } = new();
+}
+
 public sealed class ProgramUpdateManifest
 {
     public int SchemaVersion { get; set; } = 1;
