@@ -62,5 +62,42 @@ public sealed partial class FileLoggerProvider : ILoggerProvider
         public IDisposable? BeginScope<TState>(TState state) => null;
 
         public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Information;
+
+        public void Log<TState>(
+            LogLevel logLevel,
+            EventId eventId,
+            TState state,
+            Exception? exception,
+            Func<TState, Exception?, string> formatter)
+        {
+            if (!IsEnabled(logLevel))
+            {
+                return;
+            }
+
+            var entry = $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff zzz} [{logLevel}] {_category}: {formatter(state, exception)}";
+            if (exception is not null)
+            {
+                entry += Environment.NewLine + exception;
+            }
+
+            lock (_gate)
+            {
+                if (_isDisposed())
+                {
+                    return;
+                }
+
+                try
+                {
+                    File.AppendAllText(_path, _redactor.Redact(entry) + Environment.NewLine);
+                }
+                catch (Exception writeException) when (
+                    writeException is IOException || writeException is UnauthorizedAccessException)
+                {
+                    // 日志写入失败不能中断扫描、修复或界面操作。
+                }
+            }
+        }
     }
 }
