@@ -81,7 +81,7 @@ public sealed partial class JsonRuleProvider : IRuleProvider
         var rule = _processes.FirstOrDefault(item => string.Equals(item.ExecutableName, processName, StringComparison.OrdinalIgnoreCase));
         if (rule is null)
             return new ProductRuleDecision(false, false, null, DetectVersion(executablePath), false, false, RiskLevel.Low, RecommendedAction.None, []);
-        return Decision(true, true, rule.Product, DetectVersion(executablePath), false, false, RiskLevel.Medium, RecommendedAction.Review, rule.RuleId, $"进程名精确匹配：{processName}");
+        return Decision(true, true, rule.Product, DetectVersion(executablePath), false, false, RiskLevel.Medium, RecommendedAction.Review, rule.RuleId, $"进程名精确匹配：{processName}") with { MayBlockInstall = rule.MayBlockInstall };
     }
 
     public ProductRuleDecision ClassifyService(string serviceName, string displayName, string? executablePath)
@@ -89,7 +89,7 @@ public sealed partial class JsonRuleProvider : IRuleProvider
         var rule = _services.FirstOrDefault(item => item.NamePatterns.Any(pattern => WildcardMatch(serviceName, pattern) || WildcardMatch(displayName, pattern)));
         if (rule is null)
             return new ProductRuleDecision(false, false, null, DetectVersion(displayName, executablePath), false, false, RiskLevel.Low, RecommendedAction.None, []);
-        return Decision(true, true, rule.Product, DetectVersion(displayName, executablePath), rule.IsShared, rule.IsShared, rule.IsShared ? RiskLevel.High : RiskLevel.Medium, rule.IsShared ? RecommendedAction.Preserve : RecommendedAction.Review, rule.RuleId, $"服务名匹配：{displayName}");
+        return Decision(true, true, rule.Product, DetectVersion(displayName, executablePath), rule.IsShared, rule.IsShared, rule.IsShared ? RiskLevel.High : RiskLevel.Medium, rule.IsShared ? RecommendedAction.Preserve : RecommendedAction.Review, rule.RuleId, $"服务名匹配：{displayName}") with { MayBlockInstall = rule.MayBlockInstall };
     }
 
     public string? DetectVersion(params string?[] values)

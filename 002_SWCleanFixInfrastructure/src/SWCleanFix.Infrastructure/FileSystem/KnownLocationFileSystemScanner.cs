@@ -168,8 +168,8 @@ public sealed class KnownLocationFileSystemScanner : IFileSystemScanner
 
         var versions = sourceProducts.Select(product => product.DetectedSolidWorksVersion).Where(version => !string.IsNullOrWhiteSpace(version)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         var products = sourceProducts.Select(product => product.DetectedProduct).Where(product => !string.IsNullOrWhiteSpace(product)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        var residualKnown = sourceProducts.Any(product => product.State is ProductState.ResidualKnown or ProductState.InstallFolderExistsUninstallEntryMissing);
-        var protectedSource = sourceProducts.Any(product => product.IsProtected || product.IsSharedComponent || product.RecommendedAction == RecommendedAction.Protected);
+        var residualKnown = sourceProducts.Any(product => product.State is ProductState.Residual);
+        var protectedSource = sourceProducts.Any(product => product.IsProtected || product.IsSharedComponent || product.RecommendedAction == RecommendedAction.Preserve);
         var evidence = decision.Evidence.ToList();
         evidence.AddRange(sourceProducts.Select(product => $"安装记录路径来源：{product.DisplayName}；状态：{product.State}；来源：{(product.IsWindowsInstaller ? "Windows Installer" : "Uninstall")}").Distinct(StringComparer.OrdinalIgnoreCase));
         evidence.AddRange(sourceProducts.Select(product => product.ProductCode).Where(productCode => !string.IsNullOrWhiteSpace(productCode)).Distinct(StringComparer.OrdinalIgnoreCase).Select(productCode => "安装记录 ProductCode：" + productCode));
@@ -184,7 +184,7 @@ public sealed class KnownLocationFileSystemScanner : IFileSystemScanner
                 Version = versions.Length == 1 ? versions[0] : decision.Version,
                 IsProtected = true,
                 RiskLevel = MaxRisk(decision.RiskLevel, RiskLevel.Critical),
-                RecommendedAction = RecommendedAction.Protected,
+                RecommendedAction = RecommendedAction.Preserve,
                 Evidence = evidence
             };
         }
@@ -196,7 +196,7 @@ public sealed class KnownLocationFileSystemScanner : IFileSystemScanner
             Product = products.Length == 1 ? products[0] : "SOLIDWORKS",
             Version = versions.Length == 1 ? versions[0] : decision.Version,
             RiskLevel = residualKnown ? RiskLevel.Medium : MaxRisk(decision.RiskLevel, RiskLevel.High),
-            RecommendedAction = residualKnown ? RecommendedAction.Delete : RecommendedAction.Review,
+            RecommendedAction = residualKnown ? RecommendedAction.Clean : RecommendedAction.Review,
             Evidence = evidence
         };
     }

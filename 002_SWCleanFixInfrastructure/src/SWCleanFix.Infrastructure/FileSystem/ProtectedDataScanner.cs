@@ -139,8 +139,8 @@ public sealed class ProtectedDataScanner : IProtectedDataScanner
             DataType = dataType,
             DetectedVersion = version,
             IsProtected = true,
-            RiskLevel = RiskLevel.Blocked,
-            RecommendedAction = RecommendedAction.ReportOnly,
+            RiskLevel = RiskLevel.Critical,
+            RecommendedAction = RecommendedAction.Preserve,
             Evidence = [.. evidence]
         };
     }

@@ -14,7 +14,7 @@ internal static class UninstallRecordHealthEvaluator
         bool isProtected)
     {
         if (isWindowsInstaller)
-            return new UninstallRecordHealth(ProductState.Active, baselineRisk, baselineAction, Array.Empty<string>());
+            return new UninstallRecordHealth(ProductState.Installed, baselineRisk, baselineAction, Array.Empty<string>());
 
         var evidence = new List<string>();
         var validExecutables = new[]
@@ -45,13 +45,13 @@ internal static class UninstallRecordHealthEvaluator
         }
 
         if (evidence.Count == 0)
-            return new UninstallRecordHealth(ProductState.Active, baselineRisk, baselineAction, Array.Empty<string>());
+            return new UninstallRecordHealth(ProductState.Installed, baselineRisk, baselineAction, Array.Empty<string>());
 
         evidence.Add("检测为损坏卸载记录；仅报告，不执行卸载或修改注册表");
         return new UninstallRecordHealth(
-            ProductState.BrokenRegistration,
+            ProductState.Broken,
             MaxRisk(baselineRisk, RiskLevel.High),
-            isProtected ? RecommendedAction.Protect : RecommendedAction.Backup,
+            isProtected ? RecommendedAction.Preserve : RecommendedAction.BackupThenQuarantine,
             evidence);
     }
 

@@ -119,7 +119,7 @@ public sealed class InstalledProductRegistryScanner : IInstalledProductScanner
                         RegistryView = view.ToString(),
                         InstallContext = hive == RegistryHive.LocalMachine
                             ? ProductInstallContext.Machine
-                            : ProductInstallContext.User,
+                            : ProductInstallContext.UserUnmanaged,
                         State = health.State,
                         DetectedSolidWorksVersion = decision.Version,
                         DetectedProduct = decision.Product,

@@ -160,7 +160,7 @@ public sealed class SolidWorksRegistryScanner : IRegistryScanner
             IsDassaultRelated = root.IsDassault,
             IsProtected = root.IsDassault,
             RiskLevel = root.IsDassault ? RiskLevel.High : RiskLevel.Medium,
-            RecommendedAction = root.IsDassault ? RecommendedAction.Protect : RecommendedAction.Backup,
+            RecommendedAction = root.IsDassault ? RecommendedAction.Preserve : RecommendedAction.BackupThenQuarantine,
             Evidence = BuildEvidence(root, isValueRedacted)
         };
     }

@@ -11,4 +11,5 @@ public sealed record ProductRuleDecision(
     bool IsProtected,
     RiskLevel RiskLevel,
     RecommendedAction RecommendedAction,
-    IReadOnlyList<string> Evidence);
+    IReadOnlyList<string> Evidence,
+    bool MayBlockInstall = false);
