@@ -31,6 +31,12 @@ public static class DependencyInjection
         services.TryAddSingleton<IProcessScanner, SolidWorksProcessScanner>();
         services.TryAddSingleton<IServiceScanner, SolidWorksServiceScanner>();
         services.TryAddSingleton<IProtectedDataScanner, ProtectedDataScanner>();
+        services.TryAddSingleton<IRegistryBackupService, RegistryBackupService>();
+        services.TryAddSingleton<IRegistryDeleteService, RegistryDeleteService>();
+        services.TryAddSingleton<IRegistryRollbackService, RegistryRollbackService>();
+        services.TryAddSingleton<IFileQuarantineService, FileQuarantineService>();
+        services.TryAddSingleton<ISystemRestorePointService, SystemRestorePointService>();
+        services.TryAddSingleton<RepairEvidenceInspector>();
         return services;
     }
 }

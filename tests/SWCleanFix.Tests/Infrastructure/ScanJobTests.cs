@@ -32,17 +32,7 @@ public sealed class ScanJobTests : IDisposable
         var inventory = new FakeWindowsInventory { RegistryFailure = new IOException("registry unavailable") };
         inventory.UninstallEntries.Add(Products.SolidWorks("SOLIDWORKS 2022 SP01", "2022", installed));
 
-        var result = await new ScanCoordinator(
-            new WindowsSystemScanner(NullLogger<WindowsSystemScanner>.Instance),
-            inventory,
-            inventory,
-            new KnownLocationFileSystemScanner(rules, NullLogger<KnownLocationFileSystemScanner>.Instance),
-            inventory,
-            new SolidWorksProcessScanner(rules, NullLogger<SolidWorksProcessScanner>.Instance),
-            new SolidWorksServiceScanner(rules, NullLogger<SolidWorksServiceScanner>.Instance),
-            new ProtectedDataScanner(rules, NullLogger<ProtectedDataScanner>.Instance),
-            new AnalysisService(),
-            NullLogger<ScanCoordinator>.Instance).ScanAsync(null!, CancellationToken.None);
+        var result = await TestRules.Scanner(rules, inventory).ScanAsync(null!, CancellationToken.None);
 
         Assert.Equal(8, result.Modules.Count);
         Assert.Equal(ModuleExecutionStatus.Failed, result.Modules.Single(module => module.ModuleName == "注册表").Status);
@@ -134,4 +124,17 @@ internal static class TestRules
         File.WriteAllText(Path.Combine(directory, "folders.json"), System.Text.Json.JsonSerializer.Serialize(new { SchemaVersion = 1, Rules = rules }));
         return new JsonRuleProvider(directory, NullLogger<JsonRuleProvider>.Instance);
     }
+
+    /// <summary>The real scan modules, with the registry and Windows Installer reads taken from the double.</summary>
+    public static ScanCoordinator Scanner(IRuleProvider rules, FakeWindowsInventory inventory) => new(
+        new WindowsSystemScanner(NullLogger<WindowsSystemScanner>.Instance),
+        inventory,
+        inventory,
+        new KnownLocationFileSystemScanner(rules, NullLogger<KnownLocationFileSystemScanner>.Instance),
+        inventory,
+        new SolidWorksProcessScanner(rules, NullLogger<SolidWorksProcessScanner>.Instance),
+        new SolidWorksServiceScanner(rules, NullLogger<SolidWorksServiceScanner>.Instance),
+        new ProtectedDataScanner(rules, NullLogger<ProtectedDataScanner>.Instance),
+        new AnalysisService(),
+        NullLogger<ScanCoordinator>.Instance);
 }

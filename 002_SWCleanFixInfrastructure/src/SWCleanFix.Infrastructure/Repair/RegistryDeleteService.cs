@@ -43,8 +43,8 @@ public sealed class RegistryDeleteService : IRegistryDeleteService
             throw new InvalidOperationException($"任务状态 {task.State} 不允许删除注册表根树。");
 
         var backup = task.Operations.SingleOrDefault(item =>
-            item.OperationType == RepairOperationType.BackupRegistry
-            && item.Result == RepairOperationResult.Succeeded
+            item.OperationType == RepairOperationType.RegistryBackup
+            && item.Result == RepairOperationResult.Success
             && item.RollbackSupported
             && string.Equals(item.Target, registryPath, StringComparison.OrdinalIgnoreCase)
             && string.Equals(
@@ -69,9 +69,9 @@ public sealed class RegistryDeleteService : IRegistryDeleteService
         try
         {
             var arguments = new List<string> { "delete", registryPath, "/f" };
-            if (request.View == RegistryViewTarget.Bit32)
+            if (request.View == RegistryViewTarget.Registry32)
                 arguments.Add("/reg:32");
-            else if (request.View == RegistryViewTarget.Bit64)
+            else if (request.View == RegistryViewTarget.Registry64)
                 arguments.Add("/reg:64");
             var result = await _commandRunner.RunAsync(new CommandExecutionRequest(
                 Path.Combine(Environment.SystemDirectory, "reg.exe"),

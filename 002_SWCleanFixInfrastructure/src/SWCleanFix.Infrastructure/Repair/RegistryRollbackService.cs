@@ -39,14 +39,14 @@ public sealed partial class RegistryRollbackService : IRegistryRollbackService
         EnsureRuntimeReady();
         var task = await _taskManager.GetAsync(taskId, cancellationToken).ConfigureAwait(false)
             ?? throw new KeyNotFoundException($"不存在修复任务 {taskId}。");
-        if (task.State is not (RepairTaskState.Completed or RepairTaskState.PartiallyCompleted or RepairTaskState.Failed))
+        if (task.State is not (RepairTaskState.Completed or RepairTaskState.CompletedWithWarnings or RepairTaskState.Failed))
             throw new InvalidOperationException($"任务状态 {task.State} 不允许回滚注册表。");
 
         var backups = task.Operations.Where(item =>
-            item.OperationType == RepairOperationType.BackupRegistry
-            && item.Result == RepairOperationResult.Succeeded
+            item.OperationType == RepairOperationType.RegistryBackup
+            && item.Result == RepairOperationResult.Success
             && item.RollbackSupported
-            && item.RollbackStatus is not (RepairRollbackStatus.Restored or RepairRollbackStatus.AlreadyAbsent))
+            && item.RollbackStatus is not (RepairRollbackStatus.Succeeded or RepairRollbackStatus.NotRequired))
             .Reverse()
             .ToArray();
         if (backups.Length == 0)

@@ -81,7 +81,7 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
             return new ResidualExecutionResult(null, evidenceDirectory, null, blockers);
         }
 
-        var registryPlan = currentSnapshot.Candidates.Any(item => item.Kind == ResidualTargetKind.RegistryRoot)
+        var registryPlan = currentSnapshot.Candidates.Any(item => item.Kind == ResidualTargetKind.RegistryKey)
             ? _registryPlanBuilder.Build(currentSnapshot, currentSnapshot.Plan.TargetVersion)
             : new RegistryResidualRootPlan(
                 currentSnapshot.Plan.TargetVersion,
@@ -91,7 +91,7 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
         var fileItems = currentSnapshot.Plan.Items
             .Where(item => item.SelectedByDefault
                 && item.Kind is ResidualTargetKind.File or ResidualTargetKind.Directory
-                && item.Disposition is ResidualPlanDisposition.Quarantine or ResidualPlanDisposition.Backup)
+                && item.Disposition is ResidualPlanDisposition.Quarantine or ResidualPlanDisposition.Clean)
             .ToArray();
         var registryRoots = registryPlan.Status == Core.Enums.ResidualPlanStatus.Ready
             ? registryPlan.ExecutionRoots.ToArray()
@@ -112,9 +112,9 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
         var completed = 0;
         try
         {
-            await _taskManager.TransitionAsync(task.TaskId, Core.Enums.RepairTaskState.PreflightPassed,
+            await _taskManager.TransitionAsync(task.TaskId, Core.Enums.RepairTaskState.Preparing,
                 "执行前二次扫描和计划指纹已通过。", cancellationToken);
-            await _taskManager.TransitionAsync(task.TaskId, Core.Enums.RepairTaskState.BackupRunning,
+            await _taskManager.TransitionAsync(task.TaskId, Core.Enums.RepairTaskState.BackingUp,
                 "开始创建可验证备份。", cancellationToken);
             foreach (var root in registryRoots)
             {
@@ -122,7 +122,7 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
                     root.Hive, root.KeyPath, root.View, root.RuleId, Core.Enums.RiskLevel.High), cancellationToken);
                 registryBackups[root.RegistryPath] = backup;
             }
-            await _taskManager.TransitionAsync(task.TaskId, Core.Enums.RepairTaskState.BackupVerified,
+            await _taskManager.TransitionAsync(task.TaskId, Core.Enums.RepairTaskState.Executing,
                 "全部前置注册表备份验证通过。", cancellationToken);
 
             foreach (var root in registryRoots)
@@ -133,7 +133,7 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
                 var backup = registryBackups[root.RegistryPath];
                 foreach (var candidateId in root.CandidateIds)
                 {
-                    ReplaceResult(results, candidateId, ResidualExecutionOutcome.Executed, delete.OperationId,
+                    ReplaceResult(results, candidateId, ResidualExecutionOutcome.Succeeded, delete.OperationId,
                         backup.BackupPath, true, "注册表根树已备份、校验并删除；支持回滚。");
                 }
                 progress?.Report(new ResidualExecutionProgress(++completed, total, $"已处理注册表：{root.RegistryPath}"));
@@ -154,8 +154,8 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
                     candidate.IsProtectedData,
                     candidate.IsSharedComponent,
                     candidate.IsOtherDassaultSoftware,
-                    item.Classification != ResidualClassification.CommonResidual), cancellationToken);
-                ReplaceResult(results, item.CandidateId, ResidualExecutionOutcome.Executed, quarantine.OperationId,
+                    item.Classification != OrphanClassification.ConfirmedOrphan), cancellationToken);
+                ReplaceResult(results, item.CandidateId, ResidualExecutionOutcome.Succeeded, quarantine.OperationId,
                     quarantine.QuarantinePath, true, "目标已移入隔离区；未永久删除，支持回滚。");
                 progress?.Report(new ResidualExecutionProgress(++completed, total, $"已隔离：{item.Target}"));
             }
@@ -173,9 +173,9 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
                 RebootRequired = afterScan.System.RebootRequired,
             });
             await WriteJsonAsync(Path.Combine(evidenceDirectory, "residual-execution-report.json"), report, cancellationToken);
-            var terminalState = report.Status == ResidualExecutionReportStatus.Verified
-                ? Core.Enums.RepairTaskState.VerifiedSuccess
-                : Core.Enums.RepairTaskState.VerifiedWithResidual;
+            var terminalState = report.Status == ResidualExecutionReportStatus.Passed
+                ? Core.Enums.RepairTaskState.Completed
+                : Core.Enums.RepairTaskState.CompletedWithWarnings;
             await _taskManager.TransitionAsync(task.TaskId, terminalState, $"执行后复扫：{report.Status}", cancellationToken);
             return new ResidualExecutionResult(task.TaskId, evidenceDirectory, report, Array.Empty<string>());
         }
@@ -250,13 +250,13 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
             item.Classification,
             item.Disposition,
             item.SelectedByDefault,
-            item.Disposition == ResidualPlanDisposition.Protected
-                ? ResidualExecutionOutcome.BlockedProtected
-                : ResidualExecutionOutcome.NotSelected,
+            item.Disposition == ResidualPlanDisposition.Preserve
+                ? ResidualExecutionOutcome.Protected
+                : ResidualExecutionOutcome.Skipped,
             null,
             null,
             item.RollbackSupported,
-            item.Disposition == ResidualPlanDisposition.Protected ? "保护项未执行。" : "未进入安全执行集合。")).ToList();
+            item.Disposition == ResidualPlanDisposition.Preserve ? "保护项未执行。" : "未进入安全执行集合。")).ToList();
     }
 
     private static void ReplaceResult(

@@ -44,7 +44,7 @@ public sealed class SystemRestorePointService : ISystemRestorePointService
 
         var manifest = await _taskManager.GetAsync(taskId, cancellationToken).ConfigureAwait(false)
             ?? throw new KeyNotFoundException($"不存在修复任务 {taskId}。");
-        if (manifest.State != RepairTaskState.BackupCreated)
+        if (manifest.State != RepairTaskState.BackingUp)
         {
             throw new InvalidOperationException($"任务状态 {manifest.State} 不允许创建系统还原点。");
         }
@@ -53,7 +53,7 @@ public sealed class SystemRestorePointService : ISystemRestorePointService
         var operation = await _taskManager.AddOperationAsync(
             taskId,
             new CreateRepairOperationRequest(
-                RepairOperationType.CreateRestorePoint,
+                RepairOperationType.SystemRestorePoint,
                 description,
                 request.RuleId,
                 RiskLevel.Medium,
@@ -67,7 +67,7 @@ public sealed class SystemRestorePointService : ISystemRestorePointService
 
         await _taskManager.UpdateOperationAsync(taskId, operation.OperationId, item =>
         {
-            item.Result = RepairOperationResult.Running;
+            item.Result = RepairOperationResult.InProgress;
         }, cancellationToken).ConfigureAwait(false);
 
         var powerShell = Path.Combine(
@@ -106,7 +106,7 @@ public sealed class SystemRestorePointService : ISystemRestorePointService
 
             await _taskManager.UpdateOperationAsync(taskId, operation.OperationId, item =>
             {
-                item.Result = RepairOperationResult.Completed;
+                item.Result = RepairOperationResult.Success;
                 item.CompletedAt = _timeProvider.GetLocalNow();
                 item.NewState = $"Verified restore point {proof.SequenceNumber}: {proof.Description}";
                 item.Metadata["verificationSource"] = "Get-ComputerRestorePoint";

@@ -7,5 +7,6 @@ public enum RepairRollbackStatus
     InProgress,
     Succeeded,
     SucceededWithConflictPath,
-    Failed
+    Failed,
+    NotRequired
 }

@@ -97,8 +97,8 @@ public sealed partial class ResidualPlanFactory
             IsProtectedRoot = IsExactProtectedRoot(issue.Name, kind),
             PathBoundaryValidated = kind == ResidualTargetKind.RegistryKey ? RegistryBoundaryValid(registryItem) : Path.IsPathFullyQualified(issue.Name),
             BackupRequired = true,
-            BackupCapabilityAvailable = kind is ResidualTargetKind.Directory or ResidualTargetKind.File,
-            RollbackSupported = kind is ResidualTargetKind.Directory or ResidualTargetKind.File,
+            BackupCapabilityAvailable = kind is ResidualTargetKind.Directory or ResidualTargetKind.File or ResidualTargetKind.RegistryKey,
+            RollbackSupported = kind is ResidualTargetKind.Directory or ResidualTargetKind.File or ResidualTargetKind.RegistryKey,
             Evidence = issue.Evidence.ToList()
         };
     }

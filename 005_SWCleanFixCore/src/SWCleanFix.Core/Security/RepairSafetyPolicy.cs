@@ -38,15 +38,14 @@ public sealed class RepairSafetyPolicy : IRepairSafetyPolicy
         }
 
         var normalized = Path.GetFullPath(request.SourcePath).TrimEnd(Path.DirectorySeparatorChar);
-        var root = Path.GetPathRoot(normalized)?.TrimEnd(Path.DirectorySeparatorChar);
-        if (string.IsNullOrWhiteSpace(root) || string.Equals(normalized, root, StringComparison.OrdinalIgnoreCase))
+        var root = Path.GetPathRoot(normalized);
+        if (string.IsNullOrWhiteSpace(root) || string.Equals(normalized, root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException("禁止隔离磁盘根目录。 ");
         }
 
-        var windowsRoot = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.Windows))
-            .TrimEnd(Path.DirectorySeparatorChar);
-        if (IsSameOrDescendant(normalized, windowsRoot))
+        var windowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        if (windowsFolder.Length > 0 && IsSameOrDescendant(normalized, Path.GetFullPath(windowsFolder).TrimEnd(Path.DirectorySeparatorChar)))
         {
             throw new InvalidOperationException("禁止隔离 Windows 系统目录中的任何内容。 ");
         }
