@@ -3,11 +3,13 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using SWCleanFix.Core.Interfaces;
 using SWCleanFix.Core.Models;
 using SWCleanFix.Core.Security;
+using SWCleanFix.Core.Uninstall;
 using SWCleanFix.Infrastructure.FileSystem;
 using SWCleanFix.Infrastructure.Inventory;
 using SWCleanFix.Infrastructure.Registry;
 using SWCleanFix.Infrastructure.Repair;
 using SWCleanFix.Infrastructure.Runtime;
+using SWCleanFix.Infrastructure.Uninstall;
 
 namespace SWCleanFix.Infrastructure;
 
@@ -37,6 +39,12 @@ public static class DependencyInjection
         services.TryAddSingleton<IFileQuarantineService, FileQuarantineService>();
         services.TryAddSingleton<ISystemRestorePointService, SystemRestorePointService>();
         services.TryAddSingleton<RepairEvidenceInspector>();
+        services.TryAddSingleton<IUninstallCommandResolver, UninstallCommandResolver>();
+        services.TryAddSingleton<IUninstallCommandTrustVerifier, UninstallCommandTrustVerifier>();
+        services.TryAddSingleton<IUninstallPlanBuilder, UninstallPlanBuilder>();
+        services.TryAddSingleton<IUninstallExecutionGate, UninstallExecutionGate>();
+        services.TryAddSingleton<IUninstallExecutionCommandPolicy, UninstallExecutionCommandPolicy>();
+        services.TryAddSingleton<IUninstallExecutionOrchestrator, UninstallExecutionOrchestrator>();
         return services;
     }
 }

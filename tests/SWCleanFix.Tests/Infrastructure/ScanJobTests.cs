@@ -91,6 +91,7 @@ public sealed class ScanJobTests : IDisposable
         services.AddSingleton<IRepairTaskManager, RepairTaskManager>();
         services.AddSingleton<ResidualClassifier>();
         services.AddSingleton<ResidualPlanBuilder>();
+        services.AddSingleton(new UninstallExecutionOptions { Enabled = true, MaximumPlanAge = TimeSpan.FromMinutes(15) });
         services.AddSWCleanFixInfrastructure();
 
         using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true, ValidateOnBuild = true });

@@ -93,10 +93,10 @@ public sealed partial class UninstallExecutionOrchestrator : IUninstallExecution
     }
 
     private static bool IsComplete(UninstallExecutionStep item) =>
-        item.Status is UninstallExecutionStepStatus.Succeeded or UninstallExecutionStepStatus.Skipped;
+        item.Status is UninstallExecutionStepStatus.Succeeded or UninstallExecutionStepStatus.AlreadyAbsent;
 
     private static bool IsProductPresent(UninstallExecutionStep step, IEnumerable<InstalledProduct> products) => products
-        .Where(product => product.State is ProductState.Installed or ProductState.UninstallFailed)
+        .Where(product => product.State is ProductState.Installed or ProductState.Broken)
         .Any(product => (!string.IsNullOrWhiteSpace(step.ProductCode) &&
                          !string.IsNullOrWhiteSpace(product.ProductCode) &&
                          string.Equals(NormalizeProductCode(product.ProductCode), NormalizeProductCode(step.ProductCode), StringComparison.OrdinalIgnoreCase)) ||
@@ -109,7 +109,7 @@ public sealed partial class UninstallExecutionOrchestrator : IUninstallExecution
         var missing = plan.Items
             .Where(item => UninstallPreservationPolicy.MustRemainInstalled(plan, item))
             .Where(item => !products.Any(product =>
-                product.State != ProductState.Uninstalled &&
+                product.State != ProductState.Absent &&
                 ((!string.IsNullOrWhiteSpace(item.ProductCode) &&
                   !string.IsNullOrWhiteSpace(product.ProductCode) &&
                   string.Equals(NormalizeProductCode(product.ProductCode), NormalizeProductCode(item.ProductCode), StringComparison.OrdinalIgnoreCase)) ||

@@ -23,7 +23,7 @@ public sealed class UninstallProcessPreparationService
     public async Task<IReadOnlyList<ProcessItem>> FindBlockingAsync(CancellationToken cancellationToken)
         => (await scanner.ScanAsync(cancellationToken)).Data.Where(item => item.MayBlockInstall).OrderBy(item => item.ProcessName, StringComparer.OrdinalIgnoreCase).ThenBy(item => item.ProcessId).ToArray();
 
-    public async Task<ProcessCloseResult> CloseAsync(IReadOnlyList<ProcessItem> candidates, bool forceInteractive, CancellationToken cancellationToken)
+    public async Task<ProcessCloseResult> CloseAsync(IReadOnlyList<ProcessItem> candidates, bool force, CancellationToken cancellationToken)
     {
         var errors = new List<string>();
         foreach (var candidate in candidates)
@@ -43,7 +43,7 @@ public sealed class UninstallProcessPreparationService
                 {
                     process.CloseMainWindow();
                     if (await WaitForExitAsync(process, TimeSpan.FromSeconds(8), cancellationToken)) continue;
-                    if (!forceInteractive) continue;
+                    if (!force) continue;
                 }
 
                 if (!process.HasExited)

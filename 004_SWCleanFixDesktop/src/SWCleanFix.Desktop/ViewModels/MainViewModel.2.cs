@@ -1042,7 +1042,7 @@ public sealed partial class MainViewModel : ViewModelBase
         UninstallPlanRows.Clear();
 
         foreach (var item in plan.Items
-            .OrderBy(item => item.Disposition == UninstallPlanDisposition.Uninstall ? 0 : 1)
+            .OrderBy(item => item.Disposition == UninstallPlanDisposition.Include ? 0 : 1)
             .ThenBy(item => item.Sequence == 0 ? int.MaxValue : item.Sequence)
             .ThenBy(item => item.DisplayName, StringComparer.OrdinalIgnoreCase))
         {
@@ -1054,9 +1054,9 @@ public sealed partial class MainViewModel : ViewModelBase
                 item.Ownership.ToString(),
                 item.Disposition switch
                 {
-                    UninstallPlanDisposition.Uninstall => "将卸载",
+                    UninstallPlanDisposition.Include => "将卸载",
                     UninstallPlanDisposition.Preserve => "保留",
-                    UninstallPlanDisposition.Skip => "跳过",
+                    UninstallPlanDisposition.ManualReview => "跳过",
                     _ => "不可处理"
                 },
                 item.Command.Source.ToString(),
@@ -1065,11 +1065,11 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         int uninstallCount = plan.Items.Count(item =>
-            item.Disposition == UninstallPlanDisposition.Uninstall);
+            item.Disposition == UninstallPlanDisposition.Include);
         int preserveCount = plan.Items.Count(item =>
             item.Disposition == UninstallPlanDisposition.Preserve);
         int skipCount = plan.Items.Count(item =>
-            item.Disposition == UninstallPlanDisposition.Skip);
+            item.Disposition == UninstallPlanDisposition.ManualReview);
         UninstallPlanStatus = plan.Status == SWCleanFix.Core.Enums.UninstallPlanStatus.Ready
             ? $"准备完成：将卸载 {uninstallCount} 项，自动保留 {preserveCount} 项，安全跳过 {skipCount} 项。"
             : "暂时无法开始卸载："
@@ -2046,7 +2046,7 @@ public sealed partial class MainViewModel : ViewModelBase
             {
                 var task = JsonSerializer.Deserialize<UninstallExecutionTask>(
                     File.ReadAllText(path), DeepRepairJsonOptions);
-                if (task?.Status != UninstallExecutionTaskStatus.Blocked
+                if (task?.Status != UninstallExecutionTaskStatus.Failed
                     || !string.Equals(task.TargetVersion, targetVersion, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
@@ -2460,7 +2460,7 @@ public sealed partial class MainViewModel : ViewModelBase
             string status = result.Task?.Status.ToString() ?? "Blocked";
             string? blocker = result.Task?.StopReason;
             bool commandStarted = result.Task?.Steps.Any(item => item.CommandWasStarted) == true;
-            if (result.Task?.Status == UninstallExecutionTaskStatus.Succeeded)
+            if (result.Task?.Status == UninstallExecutionTaskStatus.Completed)
             {
                 await StartScanAsync();
                 UninstallPlanStatus = $"卸载已完成并重新扫描。证据：{result.EvidenceDirectory}";

@@ -5,4 +5,7 @@ namespace SWCleanFix.Core.Models;
 public sealed record UninstallCommandTrustResult(
     UninstallCommandValidationStatus Status,
     string Reason,
-    IReadOnlyList<string> Evidence);
+    IReadOnlyList<string> Evidence)
+{
+    public bool IsTrusted => Status == UninstallCommandValidationStatus.Valid;
+}
