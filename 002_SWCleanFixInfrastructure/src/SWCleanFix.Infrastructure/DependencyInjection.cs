@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using SWCleanFix.Core.DeepRepair;
 using SWCleanFix.Core.Interfaces;
 using SWCleanFix.Core.Models;
 using SWCleanFix.Core.Security;
@@ -45,6 +46,7 @@ public static class DependencyInjection
         services.TryAddSingleton<IUninstallExecutionGate, UninstallExecutionGate>();
         services.TryAddSingleton<IUninstallExecutionCommandPolicy, UninstallExecutionCommandPolicy>();
         services.TryAddSingleton<IUninstallExecutionOrchestrator, UninstallExecutionOrchestrator>();
+        services.TryAddSingleton<IMsiExecutionOrchestrator, MsiExecutionOrchestrator>();
         return services;
     }
 }

@@ -758,13 +758,13 @@ public sealed partial class MainViewModel : ViewModelBase
     public string ReadinessSummary => _scanResult?.ReadinessSummary ?? string.Empty;
 
     public int ProductCount => _scanResult?.Products.Count(item =>
-        item.IsSolidWorksRelated && item.State is ProductState.Installed or ProductState.Repairable) ?? 0;
+        item.IsSolidWorksRelated && item.State is ProductState.Installed or ProductState.Advertised) ?? 0;
 
     public int ComponentCount => _scanResult is null
         ? 0
         : ProductInventoryMerger.Merge(_scanResult.Products, _scanResult.MsiProducts)
             .Count(item => item.Product.IsSolidWorksRelated
-                && item.Product.State is ProductState.Installed or ProductState.Repairable);
+                && item.Product.State is ProductState.Installed or ProductState.Advertised);
 
     public int ResidualDirectoryCount =>
         _scanResult?.Issues.Count(item => item.Category == IssueCategory.DirectoryResidual) ?? 0;
@@ -903,10 +903,9 @@ public sealed partial class MainViewModel : ViewModelBase
             var product = item.Product;
             var sources = string.Join(" + ", item.Sources);
             bool orphanedInstallation =
-                product.State == ProductState.ProductRegistrationOrphaned;
+                product.State == ProductState.Residual;
             bool damagedInstallation = product.State is
-                ProductState.InstallationRegistrationDamaged or
-                ProductState.BrokenRepairable;
+                ProductState.Broken;
             AddRow(
                 orphanedInstallation
                     ? "安装管理器残留"
@@ -1005,7 +1004,7 @@ public sealed partial class MainViewModel : ViewModelBase
             .Select(item => item.Product)
             .Where(product => product.IsSolidWorksRelated
                 && product.State is ProductState.Installed
-                    or ProductState.Repairable
+                    or ProductState.Advertised
                 && !string.IsNullOrWhiteSpace(
                     product.DetectedSolidWorksVersion))
             .Select(product => product.DetectedSolidWorksVersion!)
@@ -1672,7 +1671,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var request = source with { RuleLibraryHealthy = _rules.IsHealthy };
         request.CriticalScanComplete = scan is not null
             && scan.Modules.Count > 0
-            && scan.Modules.All(item => item.Status == ModuleExecutionStatus.Completed);
+            && scan.Modules.All(item => item.Status == ModuleExecutionStatus.Success);
         request.RebootPending = scan?.System.RebootRequired ?? true;
         request.IsAdministrator = IsCurrentProcessAdministrator();
         request.IsVirtualMachine = scan is not null && scan.System.IsVirtualMachine.GetValueOrDefault();
@@ -1927,7 +1926,7 @@ public sealed partial class MainViewModel : ViewModelBase
         bool phase3 = !merged.Any(item => item.IsSolidWorksRelated
             && string.Equals(item.DetectedSolidWorksVersion, targetVersion,
                 StringComparison.OrdinalIgnoreCase)
-            && item.State is ProductState.Installed or ProductState.Repairable);
+            && item.State is ProductState.Installed or ProductState.Advertised);
         bool phase4 = tasks.Any(task => task.State is RepairTaskState.Completed
                 or RepairTaskState.CompletedWithWarnings or RepairTaskState.RolledBack
             && task.Description.Contains(targetVersion, StringComparison.OrdinalIgnoreCase))
@@ -1988,11 +1987,11 @@ public sealed partial class MainViewModel : ViewModelBase
             && string.Equals(Path.GetExtension(product.LocalPackage), ".msi", StringComparison.OrdinalIgnoreCase)
             && (File.GetAttributes(product.LocalPackage!) & FileAttributes.ReparsePoint) == 0;
         bool regularFailed = productCode is not null && uninstallFailedCodes.Contains(productCode);
-        var intent = product.State == ProductState.BrokenRepairable
-            ? MsiRemediationIntent.ReinstallProduct
-            : product.State == ProductState.ProductRegistrationOrphaned && regularFailed
-                ? MsiRemediationIntent.GuardedForcedUninstall
-                : MsiRemediationIntent.Diagnostic;
+        var intent = product.State == ProductState.Broken
+            ? MsiRemediationIntent.Repair
+            : product.State == ProductState.Residual && regularFailed
+                ? MsiRemediationIntent.Uninstall
+                : MsiRemediationIntent.DiagnoseOnly;
 
         return new MsiRemediationCandidate
         {
@@ -2011,9 +2010,9 @@ public sealed partial class MainViewModel : ViewModelBase
             LocalPackagePresent = localPackagePresent,
             LocalPackageValidated = localPackageValidated,
             ProductRegistrationPresent = true,
-            RepairSupported = product.State == ProductState.BrokenRepairable,
-            UninstallSupported = product.State is ProductState.BrokenRepairable
-                or ProductState.ProductRegistrationOrphaned,
+            RepairSupported = product.State == ProductState.Broken,
+            UninstallSupported = product.State is ProductState.Broken
+                or ProductState.Residual,
             RegularUninstallAttempted = regularFailed,
             RegularUninstallFailed = regularFailed,
             Intent = intent,
