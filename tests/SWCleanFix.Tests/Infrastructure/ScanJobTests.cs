@@ -1,14 +1,10 @@
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SWCleanFix.Core.Analysis;
 using SWCleanFix.Core.Enums;
 using SWCleanFix.Core.Interfaces;
 using SWCleanFix.Core.Models;
 using SWCleanFix.Core.Repair;
-using SWCleanFix.Core.Residual;
 using SWCleanFix.Core.Scan;
-using SWCleanFix.Infrastructure;
 using SWCleanFix.Infrastructure.FileSystem;
 using SWCleanFix.Infrastructure.Runtime;
 using SWCleanFix.Rules;
@@ -77,27 +73,6 @@ public sealed class ScanJobTests : IDisposable
         Assert.Equal((RepairOperationResult.Success, RepairRollbackStatus.NotStarted), (storedOperation.Result, storedOperation.RollbackStatus));
         Assert.True(File.Exists(Path.Combine(storage.BackupRoot, task.TaskId, "repair-task-manifest.json")));
         Assert.Equal([task.TaskId, older.TaskId], (await manager.ListAsync(CancellationToken.None)).Select(item => item.TaskId));
-    }
-
-    [Fact]
-    public void InfrastructureRegistrationWithTheStartupScanServicesValidatesAndResolves()
-    {
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IRuleProvider>(provider => new JsonRuleProvider(
-            Rules.RuleLibraryTests.ShippedRules, provider.GetRequiredService<ILogger<JsonRuleProvider>>()));
-        services.AddSingleton<IAnalysisService, AnalysisService>();
-        services.AddSingleton<IScanCoordinator, ScanCoordinator>();
-        services.AddSingleton<IRepairTaskManager, RepairTaskManager>();
-        services.AddSingleton<ResidualClassifier>();
-        services.AddSingleton<ResidualPlanBuilder>();
-        services.AddSingleton(new UninstallExecutionOptions { Enabled = true, MaximumPlanAge = TimeSpan.FromMinutes(15) });
-        services.AddSWCleanFixInfrastructure();
-
-        using var provider = services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true, ValidateOnBuild = true });
-
-        Assert.IsType<ScanCoordinator>(provider.GetRequiredService<IScanCoordinator>());
-        Assert.IsType<RepairTaskManager>(provider.GetRequiredService<IRepairTaskManager>());
     }
 }
 

@@ -767,10 +767,10 @@ public sealed partial class MainViewModel : ViewModelBase
                 && item.Product.State is ProductState.Installed or ProductState.Advertised);
 
     public int ResidualDirectoryCount =>
-        _scanResult?.Issues.Count(item => item.Category == IssueCategory.DirectoryResidual) ?? 0;
+        _scanResult?.Issues.Count(item => item.Category == IssueCategory.FileSystemResidue) ?? 0;
 
     public int RegistryResidualCount =>
-        _scanResult?.Issues.Count(item => item.Category == IssueCategory.RegistryResidual) ?? 0;
+        _scanResult?.Issues.Count(item => item.Category == IssueCategory.RegistryResidue) ?? 0;
 
     public int ProtectedDataCount => _scanResult?.ProtectedData.Count ?? 0;
 
@@ -982,7 +982,7 @@ public sealed partial class MainViewModel : ViewModelBase
         if (result.System.RebootRequired)
         {
             AddRow("系统状态", "系统存在待重启状态", null, "可能阻止安装",
-                RiskLevel.Caution.ToString(),
+                RiskLevel.Medium.ToString(),
                 "保存工作并重启 Windows 后重新扫描", result.System.RebootReasons);
         }
 
@@ -1087,9 +1087,9 @@ public sealed partial class MainViewModel : ViewModelBase
         ResidualTargetVersions.Clear();
 
         foreach (var version in result.Issues
-            .Where(item => item.Category is IssueCategory.DirectoryResidual
-                or IssueCategory.RegistryResidual or IssueCategory.ProtectedData
-                or IssueCategory.SharedComponentRisk or IssueCategory.OtherDassaultSoftware)
+            .Where(item => item.Category is IssueCategory.FileSystemResidue
+                or IssueCategory.RegistryResidue or IssueCategory.ProtectedUserData
+                or IssueCategory.SharedComponent or IssueCategory.OtherDassaultSoftware)
             .Select(item => item.Version)
             .Where(version => !string.IsNullOrWhiteSpace(version))
             .Select(version => version!)
@@ -1138,7 +1138,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
         int safeCount = plan.Items.Count(item => item.SelectedByDefault);
         int protectedCount = plan.Items.Count(item =>
-            item.Disposition == ResidualPlanDisposition.ProtectedExcluded);
+            item.Disposition == ResidualPlanDisposition.Preserve);
         ResidualPlanStatus = plan.Status == SWCleanFix.Core.Enums.ResidualPlanStatus.Ready
             ? $"准备完成：将安全处理 {safeCount} 项，自动保护 {protectedCount} 项。"
             : "当前没有可安全处理的残留项；已保护所有不确定内容。";
@@ -1159,8 +1159,8 @@ public sealed partial class MainViewModel : ViewModelBase
             && value.Contains('-')) ?? string.Empty;
         ResidualTargetKind kind = issue.Category switch
         {
-            IssueCategory.RegistryResidual => ResidualTargetKind.RegistryKey,
-            IssueCategory.SharedComponentRisk => ResidualTargetKind.MsiCache,
+            IssueCategory.RegistryResidue => ResidualTargetKind.RegistryKey,
+            IssueCategory.SharedComponent => ResidualTargetKind.MsiCache,
             _ => ResidualTargetKind.Directory
         };
         bool pathValid = kind == ResidualTargetKind.RegistryKey
@@ -1182,8 +1182,8 @@ public sealed partial class MainViewModel : ViewModelBase
                 issue.Version, targetVersion, StringComparison.OrdinalIgnoreCase),
             IsExclusiveToTargetVersion = true,
             TargetProductPresent = installedTargetPresent,
-            IsSharedComponent = issue.Category == IssueCategory.SharedComponentRisk,
-            IsProtectedData = issue.Category == IssueCategory.ProtectedData,
+            IsSharedComponent = issue.Category == IssueCategory.SharedComponent,
+            IsProtectedData = issue.Category == IssueCategory.ProtectedUserData,
             IsOtherDassaultSoftware = issue.Category == IssueCategory.OtherDassaultSoftware,
             PathBoundaryValidated = pathValid,
             BackupRequired = issue.RiskLevel == RiskLevel.Medium,
@@ -1630,7 +1630,7 @@ public sealed partial class MainViewModel : ViewModelBase
                     CurrentMachineName = Environment.MachineName
                 },
                 EvidenceDirectory = evidenceDirectory
-            });
+            }, CancellationToken.None);
 
             foreach (var row in RiskExecutionRows.Where(item => item.IsSelected))
             {
@@ -1922,7 +1922,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 $"当前扫描没有 SOLIDWORKS {targetVersion} 的 MSI 诊断候选项。");
         }
 
-        var tasks = await _repairTaskManager.ListAsync();
+        var tasks = await _repairTaskManager.ListAsync(CancellationToken.None);
         bool phase3 = !merged.Any(item => item.IsSolidWorksRelated
             && string.Equals(item.DetectedSolidWorksVersion, targetVersion,
                 StringComparison.OrdinalIgnoreCase)
@@ -1931,7 +1931,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 or RepairTaskState.CompletedWithWarnings or RepairTaskState.RolledBack
             && task.Description.Contains(targetVersion, StringComparison.OrdinalIgnoreCase))
             || !scan.Issues.Any(item => item.Version == targetVersion
-                && item.Category is IssueCategory.DirectoryResidual or IssueCategory.RegistryResidual);
+                && item.Category is IssueCategory.FileSystemResidue or IssueCategory.RegistryResidue);
         var request = ApplyCurrentRuntimeGates(new MsiRemediationRequest
         {
             TargetVersion = targetVersion,
@@ -2188,26 +2188,26 @@ public sealed partial class MainViewModel : ViewModelBase
         RollbackRepairTaskCommand.RaiseCanExecuteChanged();
         try
         {
-            var manifest = await _repairTaskManager.GetAsync(taskId)
+            var manifest = await _repairTaskManager.GetAsync(taskId, CancellationToken.None)
                 ?? throw new InvalidDataException($"找不到任务 {taskId}。");
-            bool hasQuarantine = manifest.Operations.Any(item => item.OperationType == RepairOperationType.QuarantineFile
+            bool hasQuarantine = manifest.Operations.Any(item => item.OperationType == RepairOperationType.FileQuarantine
                 && item.RollbackSupported && item.Result == RepairOperationResult.Success
-                && item.RollbackStatus is not (RepairRollbackStatus.RolledBack or RepairRollbackStatus.NotRequired));
-            bool hasRegistry = manifest.Operations.Any(item => item.OperationType == RepairOperationType.RegistryMutation
+                && item.RollbackStatus is not (RepairRollbackStatus.Succeeded or RepairRollbackStatus.NotRequired));
+            bool hasRegistry = manifest.Operations.Any(item => item.OperationType == RepairOperationType.RegistryBackup
                 && item.RollbackSupported && item.Result == RepairOperationResult.Success
-                && item.RollbackStatus is not (RepairRollbackStatus.RolledBack or RepairRollbackStatus.NotRequired));
+                && item.RollbackStatus is not (RepairRollbackStatus.Succeeded or RepairRollbackStatus.NotRequired));
             if (!hasQuarantine && !hasRegistry)
             {
                 throw new InvalidOperationException("所选任务没有可回滚操作。");
             }
             if (hasQuarantine)
             {
-                await _fileQuarantineService.RollbackAsync(taskId);
+                await _fileQuarantineService.RollbackAsync(taskId, CancellationToken.None);
             }
-            manifest = await _repairTaskManager.GetAsync(taskId) ?? manifest;
+            manifest = await _repairTaskManager.GetAsync(taskId, CancellationToken.None) ?? manifest;
             if (hasRegistry && manifest.State != RepairTaskState.RolledBack)
             {
-                await _registryRollbackService.RollbackAsync(taskId);
+                await _registryRollbackService.RollbackAsync(taskId, CancellationToken.None);
             }
             RepairRecordsStatus = $"任务 {taskId} 已完成回滚；正在刷新记录。";
             await RefreshRepairRecordsAsync();

@@ -12,5 +12,7 @@ public enum IssueCategory
     RebootRequired,
     InstallationBlocker,
     ManualReview,
-    HomeFolder
+    HomeFolder,
+    MsiCacheResidual,
+    InstallSourceMissing
 }

@@ -10,5 +10,6 @@ public enum ResidualTargetKind
     Shortcut,
     StartupItem,
     TemporaryFile,
-    InstallationRecord
+    InstallationRecord,
+    MsiCache
 }
