@@ -117,6 +117,34 @@ public sealed class SafeUninstallTests : IDisposable
         Assert.False(AuthenticodeTrustVerifier.Verify(_msiexecPath).IsTrusted);
     }
 
+    [Fact]
+    public void InstallationManagerEntryStandsForTheCoreMsiOnlyWithTheFixedRemoveCommand()
+    {
+        var sldIm = _temp.Combine("SolidWorks Installation Manager", "sldIM.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(sldIm)!);
+        File.WriteAllText(sldIm, "sldIM stand-in");
+        var installedXml = Path.Combine(Path.GetDirectoryName(sldIm)!, "sldIM_installed.xml");
+        File.WriteAllText(installedXml, "<installed />");
+        var manager = Products.SolidWorks("SolidWorks Installation Manager 2020", "2020");
+        var builder = new UninstallPlanBuilder(new UninstallCommandResolver(), new UninstallCommandTrustVerifier((path, publisher) =>
+            new UninstallCommandTrustResult(UninstallCommandValidationStatus.Valid, "Authenticode 签名有效：CN=" + publisher, ["文件：" + path])));
+        UninstallPlan Plan(string arguments)
+        {
+            manager.UninstallString = $"\"{sldIm}\" {arguments}";
+            return builder.Build(new UninstallPlanRequest { TargetVersion = "2020", Products = [.. _inventory.UninstallEntries, manager] });
+        }
+
+        var loose = Plan("/uninstall");
+        var looseManager = loose.Items.Single(item => item.ProductId == manager.Id);
+        Assert.Equal(UninstallCommandValidationStatus.Rejected, looseManager.Command.ValidationStatus);
+        Assert.Contains("/remove", looseManager.Command.Reason);
+        Assert.NotEqual(UninstallPlanDisposition.Preserve, loose.Items.Single(item => item.ProductCode == Main2020).Disposition);
+
+        var fixedForm = Plan($"/remove \"{installedXml}\"");
+        Assert.Equal(UninstallCommandValidationStatus.Valid, fixedForm.Items.Single(item => item.ProductId == manager.Id).Command.ValidationStatus);
+        Assert.Equal(UninstallPlanDisposition.Preserve, fixedForm.Items.Single(item => item.ProductCode == Main2020).Disposition);
+    }
+
     private UninstallPlanBuilder Builder() => new(new UninstallCommandResolver(), new AuthenticodeStandIn());
 
     private async Task<UninstallExecutionResult> Execute(UninstallPlan plan, string confirmation, string? approvedFingerprint = null, IProgress<UninstallExecutionProgress>? progress = null)

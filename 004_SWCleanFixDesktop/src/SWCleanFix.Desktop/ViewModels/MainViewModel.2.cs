@@ -2457,7 +2457,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 progress,
                 _uninstallCancellation.Token);
             string status = result.Task?.Status.ToString() ?? "Blocked";
-            string? blocker = result.Task?.StopReason;
+            string? blocker = result.Task?.StopReason ?? (result.BlockingReasons.Count > 0 ? string.Join(" ", result.BlockingReasons) : null);
             bool commandStarted = result.Task?.Steps.Any(item => item.CommandWasStarted) == true;
             if (result.Task?.Status == UninstallExecutionTaskStatus.Completed)
             {
