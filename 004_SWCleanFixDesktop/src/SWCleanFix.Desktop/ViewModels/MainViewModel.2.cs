@@ -1892,9 +1892,10 @@ public sealed partial class MainViewModel : ViewModelBase
         var scan = _scanResult
             ?? throw new InvalidOperationException("请先完成当前计算机扫描。");
         var merged = ProductInventoryMerger.Merge(
-            scan.Products, scan.MsiProducts).Select(item => item.Product).ToArray();
+            scan.MsiProducts, scan.Products).Select(item => item.Product).ToArray();
         string[] versions = merged
             .Where(item => item.IsSolidWorksRelated
+                && item.State is ProductState.Broken or ProductState.Residual
                 && !string.IsNullOrWhiteSpace(item.DetectedSolidWorksVersion))
             .Select(item => item.DetectedSolidWorksVersion!)
             .Distinct(StringComparer.OrdinalIgnoreCase)
