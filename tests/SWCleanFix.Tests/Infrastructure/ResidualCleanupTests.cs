@@ -2,7 +2,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging.Abstractions;
-using SWCleanFix.Core.Analysis;
 using SWCleanFix.Core.Enums;
 using SWCleanFix.Core.Models;
 using SWCleanFix.Core.Repair;
@@ -22,6 +21,8 @@ public sealed class ResidualCleanupTests : IDisposable
     private readonly FakeRuntimeGuard _guard = new();
     private readonly FakeCommandRunner _regExe = new() { Respond = ExportRegistry };
     private readonly RepairTaskManager _tasks;
+    private readonly string? _programData = Environment.GetEnvironmentVariable("ProgramData");
+    private readonly string? _localAppData = Environment.GetEnvironmentVariable("LocalAppData");
 
     public ResidualCleanupTests()
     {
@@ -32,32 +33,40 @@ public sealed class ResidualCleanupTests : IDisposable
     public void Dispose()
     {
         foreach (var directory in _evidence.Where(Directory.Exists)) Directory.Delete(directory, true);
+        Environment.SetEnvironmentVariable("ProgramData", _programData);
+        Environment.SetEnvironmentVariable("LocalAppData", _localAppData);
         _temp.Dispose();
     }
 
     [Fact]
-    public void PlanSelectsOnlyTheTargetsSafeItemsProtectsTheRestAndHasAStableFingerprint()
+    public async Task PlanFromTheShippedRulesSelectsTheTargetsFoldersPreservesProtectedDataAndHasAStableFingerprint()
     {
-        var factory = new ResidualPlanFactory(
-            new JsonRuleProvider(Rules.RuleLibraryTests.ShippedRules, NullLogger<JsonRuleProvider>.Instance),
-            new ResidualPlanBuilder(new ResidualClassifier()));
+        Environment.SetEnvironmentVariable("ProgramData", _temp.Combine("ProgramData"));
+        Environment.SetEnvironmentVariable("LocalAppData", _temp.Combine("LocalAppData"));
+        var withTemplates = CreateResidue(Environment.ExpandEnvironmentVariables(@"%ProgramData%\SOLIDWORKS\SOLIDWORKS 2022"));
+        CreateResidue(withTemplates, @"\templates");
+        var localAppData = CreateResidue(Environment.ExpandEnvironmentVariables(@"%LocalAppData%\SolidWorks\SOLIDWORKS 2022"));
+        CreateResidue(Environment.ExpandEnvironmentVariables(@"%ProgramData%\SOLIDWORKS\SOLIDWORKS 2024"));
+        var rules = new JsonRuleProvider(Rules.RuleLibraryTests.ShippedRules, NullLogger<JsonRuleProvider>.Instance);
+        var inventory = new FakeWindowsInventory();
+        inventory.RegistryItems.Add(Registry(@"Software\SolidWorks\SOLIDWORKS 2022", "2022"));
+        var scan = await TestRules.Scanner(rules, inventory).ScanAsync(null!, CancellationToken.None);
+        var factory = new ResidualPlanFactory(rules, new ResidualPlanBuilder(new ResidualClassifier()));
 
-        var snapshot = factory.Create(AnalyzedScan(), "2020");
+        var snapshot = factory.Create(scan, "2022");
 
         Assert.Equal(ResidualPlanStatus.Ready, snapshot.Plan.Status);
         Assert.Equal(
-            ["/sw/ProgramData/SOLIDWORKS/SOLIDWORKS 2020", @"HKCU|Default|" + RegistryKey],
+            [localAppData, @"HKCU|Default|Software\SolidWorks\SOLIDWORKS 2022"],
             snapshot.Plan.Items.Where(item => item.SelectedByDefault).Select(item => item.Target).Order());
         Assert.All(snapshot.Plan.Items.Where(item => item.SelectedByDefault), item => Assert.Equal(ResidualPlanDisposition.Quarantine, item.Disposition));
-        Assert.Equal(
-            ["/sw/SOLIDWORKS Data", "SolidNetWork License Manager"],
-            snapshot.Plan.Items.Where(item => item.Disposition == ResidualPlanDisposition.Preserve).Select(item => item.Target).Order());
-        Assert.DoesNotContain(snapshot.Plan.Items, item => item.Target.Contains("2019") || item.Target.Contains("2022"));
+        Assert.Equal(ResidualPlanDisposition.Preserve, snapshot.Plan.Items.Single(item => item.Target == withTemplates).Disposition);
+        Assert.DoesNotContain(snapshot.Plan.Items, item => item.Target.Contains("2024"));
 
-        var again = factory.Create(AnalyzedScan(), "2020");
-        var locked = AnalyzedScan(lockResidue: true);
-        Assert.Equal(ResidualPlanFingerprint.Compute(snapshot), ResidualPlanFingerprint.Compute(again));
-        Assert.NotEqual(ResidualPlanFingerprint.Compute(snapshot), ResidualPlanFingerprint.Compute(factory.Create(locked, "2020")));
+        var fingerprint = ResidualPlanFingerprint.Compute(snapshot);
+        Assert.Equal(fingerprint, ResidualPlanFingerprint.Compute(factory.Create(scan, "2022")));
+        scan.FileSystemItems.Single(item => item.FullPath == localAppData).IsLocked = true;
+        Assert.NotEqual(fingerprint, ResidualPlanFingerprint.Compute(factory.Create(scan, "2022")));
     }
 
     [Fact]
@@ -184,36 +193,5 @@ public sealed class ResidualCleanupTests : IDisposable
         IsSolidWorksRelated = true,
         RiskLevel = RiskLevel.Medium,
         Evidence = [@"明确的 SOLIDWORKS 注册表扫描根：HKCU\Software\SolidWorks"]
-    };
-
-    private static ScanResult AnalyzedScan(bool lockResidue = false)
-    {
-        var scan = new ScanResult
-        {
-            Products = [Products.SolidWorks("SOLIDWORKS 2022", "2022", "/sw/Program Files/SOLIDWORKS Corp")],
-            FileSystemItems =
-            [
-                Folder("/sw/ProgramData/SOLIDWORKS/SOLIDWORKS 2020", "2020", lockResidue),
-                Folder("/sw/ProgramData/SOLIDWORKS/SOLIDWORKS 2019", "2019", false),
-                Folder("/sw/Program Files/SOLIDWORKS Corp", "2022", false)
-            ],
-            RegistryItems = [Registry(RegistryKey, "2020"), Registry(@"Software\SolidWorks\SOLIDWORKS 2022", "2022")],
-            ProtectedData = [new ProtectedDataItem { FullPath = "/sw/SOLIDWORKS Data", DataType = "Toolbox", Evidence = ["SW-PROTECT-001"] }],
-            Services = [new ServiceItem { ServiceName = "SolidWorks Flexnet Server", DisplayName = "SolidNetWork License Manager", IsShared = true, IsSolidWorksRelated = true, Evidence = ["SW-SERVICE-001"] }]
-        };
-        new AnalysisService().Analyze(scan);
-        return scan;
-    }
-
-    private static FileSystemItem Folder(string path, string version, bool locked) => new()
-    {
-        FullPath = path,
-        Exists = true,
-        AccessStatus = "Readable",
-        IsLocked = locked,
-        IsSolidWorksRelated = true,
-        DetectedVersion = version,
-        RiskLevel = RiskLevel.Medium,
-        Evidence = ["SW-FOLDER-002", "路径匹配已知目录：" + path]
     };
 }

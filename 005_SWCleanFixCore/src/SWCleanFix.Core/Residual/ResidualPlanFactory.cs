@@ -92,7 +92,8 @@ public sealed partial class ResidualPlanFactory
             TargetProductPresent = targetPresent,
             HasOtherVersionReference = hasOtherVersion,
             IsSharedComponent = issue.Category == IssueCategory.SharedComponent,
-            IsProtectedData = issue.Category == IssueCategory.ProtectedUserData || fileItem?.IsProtected == true || registryItem?.IsProtected == true,
+            IsProtectedData = issue.Category == IssueCategory.ProtectedUserData || fileItem?.IsProtected == true || registryItem?.IsProtected == true
+                || kind == ResidualTargetKind.Directory && scan.ProtectedData.Any(item => IsSameOrDescendant(item.FullPath, issue.Name)),
             IsOtherDassaultSoftware = issue.Category == IssueCategory.OtherDassaultSoftware,
             IsProtectedRoot = IsExactProtectedRoot(issue.Name, kind),
             PathBoundaryValidated = kind == ResidualTargetKind.RegistryKey ? RegistryBoundaryValid(registryItem) : Path.IsPathFullyQualified(issue.Name),
