@@ -186,22 +186,8 @@ public sealed class UninstallExecutionGate : IUninstallExecutionGate
         var fileName = Path.GetFileName(executablePath);
         if (string.Equals(fileName, "sldIM.exe", StringComparison.OrdinalIgnoreCase))
         {
-            var match = SldImArgumentsRegex.Match(item.Command.Arguments.Trim());
-            if (!match.Success)
-            {
-                throw new InvalidDataException("sldIM 命令参数不符合固定 /remove XML 格式。");
-            }
-
-            var xmlPath = Environment.ExpandEnvironmentVariables(match.Groups["xml"].Value);
-            supportFilePath = Path.GetFullPath(xmlPath);
-            var expectedXmlPath = Path.Combine(Path.GetDirectoryName(executablePath)!, "sldIM_installed.xml");
-            if (!string.Equals(supportFilePath, expectedXmlPath, StringComparison.OrdinalIgnoreCase) ||
-                !File.Exists(supportFilePath) ||
-                IsReparsePoint(supportFilePath))
-            {
-                throw new InvalidDataException("sldIM 安装清单不存在、位置不一致或属于重解析点。");
-            }
-
+            supportFilePath = ResolveInstallationManagerManifest(executablePath, item.Command.Arguments, out var reason)
+                ?? throw new InvalidDataException(reason);
             supportFileSha256 = HashFile(supportFilePath);
         }
         else if (!string.Equals(fileName, "msiexec.exe", StringComparison.OrdinalIgnoreCase))
@@ -224,6 +210,33 @@ public sealed class UninstallExecutionGate : IUninstallExecutionGate
             SupportFilePath = supportFilePath,
             SupportFileSha256 = supportFileSha256
         };
+    }
+
+    /// <summary>
+    /// 官方 sldIM 命令只接受 /remove "&lt;sldIM 目录&gt;\sldIM_installed.xml"，且清单存在、不是重解析点。
+    /// 返回清单的完整路径；不符合时返回 null，并在 reason 中说明原因。
+    /// </summary>
+    public static string? ResolveInstallationManagerManifest(string executablePath, string arguments, out string reason)
+    {
+        var match = SldImArgumentsRegex.Match(arguments.Trim());
+        if (!match.Success)
+        {
+            reason = "sldIM 命令参数不符合固定 /remove XML 格式。";
+            return null;
+        }
+
+        var xmlPath = Path.GetFullPath(Environment.ExpandEnvironmentVariables(match.Groups["xml"].Value));
+        var expectedXmlPath = Path.Combine(Path.GetDirectoryName(executablePath)!, "sldIM_installed.xml");
+        if (!string.Equals(xmlPath, expectedXmlPath, StringComparison.OrdinalIgnoreCase) ||
+            !File.Exists(xmlPath) ||
+            IsReparsePoint(xmlPath))
+        {
+            reason = "sldIM 安装清单不存在、位置不一致或属于重解析点。";
+            return null;
+        }
+
+        reason = "官方安装管理器命令符合固定 /remove XML 格式。";
+        return xmlPath;
     }
 
     private static string HashFile(string path)
