@@ -173,13 +173,8 @@ public sealed class FileQuarantineService : IFileQuarantineService
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
         {
-            await _taskManager.UpdateOperationAsync(taskId, operation.OperationId, item =>
-            {
-                item.RollbackStatus = RepairRollbackStatus.Failed;
-                item.Error = string.IsNullOrWhiteSpace(item.Error)
-                    ? "Rollback: " + exception.Message
-                    : item.Error + " | Rollback: " + exception.Message;
-            }, CancellationToken.None).ConfigureAwait(false);
+            await _taskManager.UpdateOperationAsync(taskId, operation.OperationId, item => item.RecordRollbackFailure(exception.Message), CancellationToken.None)
+                .ConfigureAwait(false);
             _logger.LogError(exception, "Quarantine rollback failed for task {TaskId} target {Target}", taskId, operation.Target);
             return new FileRollbackItemResult(operation.OperationId, operation.Target, null, RepairRollbackStatus.Failed, exception.Message);
         }

@@ -36,13 +36,8 @@ public sealed partial class RegistryRollbackService
             or InvalidOperationException
             or TimeoutException)
         {
-            await _taskManager.UpdateOperationAsync(taskId, operation.OperationId, item =>
-            {
-                item.RollbackStatus = RepairRollbackStatus.Failed;
-                item.Error = string.IsNullOrWhiteSpace(item.Error)
-                    ? "Rollback: " + exception.Message
-                    : item.Error + " | Rollback: " + exception.Message;
-            }, CancellationToken.None).ConfigureAwait(false);
+            await _taskManager.UpdateOperationAsync(taskId, operation.OperationId, item => item.RecordRollbackFailure(exception.Message), CancellationToken.None)
+                .ConfigureAwait(false);
             _logger.LogError(exception, "Registry rollback failed for task {TaskId} target {Target}", taskId, operation.Target);
             return new RegistryRollbackItemResult(operation.OperationId, operation.Target, backupPath, RepairRollbackStatus.Failed, exception.Message);
         }

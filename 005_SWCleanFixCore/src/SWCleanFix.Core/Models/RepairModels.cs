@@ -43,6 +43,13 @@ public sealed class RepairOperationRecord
     public RepairRollbackStatus RollbackStatus { get; set; }
     public string? Error { get; set; }
     public Dictionary<string, string> Metadata { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>记录回滚失败，原有错误之后追加回滚原因。</summary>
+    public void RecordRollbackFailure(string error)
+    {
+        RollbackStatus = RepairRollbackStatus.Failed;
+        Error = string.IsNullOrWhiteSpace(Error) ? "Rollback: " + error : Error + " | Rollback: " + error;
+    }
 }
 
 public sealed record CreateRepairTaskRequest(string Description);
