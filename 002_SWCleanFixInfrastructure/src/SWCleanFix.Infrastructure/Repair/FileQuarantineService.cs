@@ -223,8 +223,18 @@ public sealed class FileQuarantineService : IFileQuarantineService
     {
         if (itemType == "File")
             File.Move(source, destination);
-        else
+        else if (string.Equals(Path.GetPathRoot(Path.GetFullPath(source)), Path.GetPathRoot(Path.GetFullPath(destination)), StringComparison.OrdinalIgnoreCase))
             Directory.Move(source, destination);
+        else
+        {
+            // Directory.Move 不能跨卷：先完整复制到目标，再删除源目录。
+            Directory.CreateDirectory(destination);
+            foreach (var directory in Directory.EnumerateDirectories(source, "*", SearchOption.AllDirectories))
+                Directory.CreateDirectory(Path.Combine(destination, Path.GetRelativePath(source, directory)));
+            foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+                File.Copy(file, Path.Combine(destination, Path.GetRelativePath(source, file)));
+            Directory.Delete(source, true);
+        }
     }
 
     private void EnsureRuntimeReady()
