@@ -11,7 +11,7 @@ using SWCleanFix.Reporting.Logs;
 namespace SWCleanFix.Reporting.Json;
 
 /// <summary>
-/// 本地报告服务：第一阶段只写入报告文件，不写注册表、不改文件系统对象，也不联网。
+/// 本地报告服务：只写入报告文件，不写注册表、不改文件系统对象，也不联网。
 /// 报告内置 HTML 编码，避免日志或扫描结果中的字符串影响页面结构。
 /// </summary>
 public sealed class JsonHtmlReportService : IReportService {

@@ -42,14 +42,14 @@ public sealed partial class FileLoggerProvider : ILoggerProvider
         private readonly string _category;
         private readonly string _path;
         private readonly object _gate;
-        private readonly System.Func<bool> _isDisposed;
+        private readonly Func<bool> _isDisposed;
         private readonly SensitiveDataRedactor _redactor;
 
         public FileLogger(
             string category,
             string path,
             object gate,
-            System.Func<bool> isDisposed,
+            Func<bool> isDisposed,
             SensitiveDataRedactor redactor)
         {
             _category = category;
