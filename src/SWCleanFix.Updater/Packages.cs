@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using SWCleanFix.Rules;
-
 namespace SWCleanFix.Updater;
 
 public sealed class RulePackageManifest
