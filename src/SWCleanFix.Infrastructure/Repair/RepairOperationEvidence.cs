@@ -1,5 +1,3 @@
-using SWCleanFix.Core.Models;
-
 namespace SWCleanFix.Infrastructure.Repair;
 
 public sealed record RepairOperationEvidence(

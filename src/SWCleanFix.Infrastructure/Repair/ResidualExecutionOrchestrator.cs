@@ -85,7 +85,7 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
             ? _registryPlanBuilder.Build(currentSnapshot, currentSnapshot.Plan.TargetVersion)
             : new RegistryResidualRootPlan(
                 currentSnapshot.Plan.TargetVersion,
-                Core.Enums.ResidualPlanStatus.Ready,
+                ResidualPlanStatus.Ready,
                 Array.Empty<string>(),
                 Array.Empty<RegistryResidualRoot>());
         var fileItems = currentSnapshot.Plan.Items
@@ -93,7 +93,7 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
                 && item.Kind is ResidualTargetKind.File or ResidualTargetKind.Directory
                 && item.Disposition is ResidualPlanDisposition.Quarantine or ResidualPlanDisposition.Clean)
             .ToArray();
-        var registryRoots = registryPlan.Status == Core.Enums.ResidualPlanStatus.Ready
+        var registryRoots = registryPlan.Status == ResidualPlanStatus.Ready
             ? registryPlan.ExecutionRoots.ToArray()
             : Array.Empty<RegistryResidualRoot>();
         if (fileItems.Length == 0 && registryRoots.Length == 0)
@@ -112,17 +112,17 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
         var completed = 0;
         try
         {
-            await _taskManager.TransitionAsync(task.TaskId, Core.Enums.RepairTaskState.Preparing,
+            await _taskManager.TransitionAsync(task.TaskId, RepairTaskState.Preparing,
                 "执行前二次扫描和计划指纹已通过。", cancellationToken);
-            await _taskManager.TransitionAsync(task.TaskId, Core.Enums.RepairTaskState.BackingUp,
+            await _taskManager.TransitionAsync(task.TaskId, RepairTaskState.BackingUp,
                 "开始创建可验证备份。", cancellationToken);
             foreach (var root in registryRoots)
             {
                 var backup = await _registryBackup.BackupAsync(task.TaskId, new RegistryBackupRequest(
-                    root.Hive, root.KeyPath, root.View, root.RuleId, Core.Enums.RiskLevel.High), cancellationToken);
+                    root.Hive, root.KeyPath, root.View, root.RuleId, RiskLevel.High), cancellationToken);
                 registryBackups[root.RegistryPath] = backup;
             }
-            await _taskManager.TransitionAsync(task.TaskId, Core.Enums.RepairTaskState.Executing,
+            await _taskManager.TransitionAsync(task.TaskId, RepairTaskState.Executing,
                 "全部前置注册表备份验证通过。", cancellationToken);
 
             foreach (var root in registryRoots)
@@ -174,8 +174,8 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
             });
             await WriteJsonAsync(Path.Combine(evidenceDirectory, "residual-execution-report.json"), report, cancellationToken);
             var terminalState = report.Status == ResidualExecutionReportStatus.Passed
-                ? Core.Enums.RepairTaskState.Completed
-                : Core.Enums.RepairTaskState.CompletedWithWarnings;
+                ? RepairTaskState.Completed
+                : RepairTaskState.CompletedWithWarnings;
             await _taskManager.TransitionAsync(task.TaskId, terminalState, $"执行后复扫：{report.Status}", cancellationToken);
             return new ResidualExecutionResult(task.TaskId, evidenceDirectory, report, Array.Empty<string>());
         }
@@ -183,12 +183,12 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
             or InvalidDataException or InvalidOperationException or OperationCanceledException)
         {
             var current = await _taskManager.GetAsync(task.TaskId, CancellationToken.None);
-            if (current is not null && current.State is not (Core.Enums.RepairTaskState.Failed
-                or Core.Enums.RepairTaskState.RolledBack))
+            if (current is not null && current.State is not (RepairTaskState.Failed
+                or RepairTaskState.RolledBack))
             {
                 try
                 {
-                    await _taskManager.TransitionAsync(task.TaskId, Core.Enums.RepairTaskState.Failed, exception.Message,
+                    await _taskManager.TransitionAsync(task.TaskId, RepairTaskState.Failed, exception.Message,
                         CancellationToken.None);
                 }
                 catch (InvalidOperationException)
@@ -218,7 +218,7 @@ public sealed class ResidualExecutionOrchestrator : IResidualExecutionOrchestrat
         {
             blockers.Add("规则库未通过完整性校验。");
         }
-        if (request.Snapshot.Plan.Status != Core.Enums.ResidualPlanStatus.Ready)
+        if (request.Snapshot.Plan.Status != ResidualPlanStatus.Ready)
         {
             blockers.Add("残留计划不是 Ready 状态。");
         }

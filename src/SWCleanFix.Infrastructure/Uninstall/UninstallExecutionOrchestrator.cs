@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using SWCleanFix.Core.Enums;
 using SWCleanFix.Core.Interfaces;
+using SWCleanFix.Core.Inventory;
 using SWCleanFix.Core.Models;
 using SWCleanFix.Core.Uninstall;
 
@@ -52,7 +53,7 @@ public sealed partial class UninstallExecutionOrchestrator : IUninstallExecution
     {
         var registry = await registryScanner.ScanAsync(cancellationToken);
         var msi = await msiScanner.ScanAsync(cancellationToken);
-        var inventory = SWCleanFix.Core.Inventory.ProductInventoryMerger.Merge(registry.Data, msi.Data);
+        var inventory = ProductInventoryMerger.Merge(registry.Data, msi.Data);
         return (registry, msi, inventory.Select(item => item.Product).ToArray());
     }
 
@@ -156,13 +157,13 @@ public sealed partial class UninstallExecutionOrchestrator : IUninstallExecution
     private static string CreateEvidenceDirectory()
     {
         var timestamp = DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss");
-        var short_id = Guid.NewGuid().ToString("N")[..16];
+        var shortId = Guid.NewGuid().ToString("N")[..16];
         return Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "SWCleanFix",
             "Reports",
             "UninstallExecutions",
-            $"UNINSTALL-{timestamp}-{short_id}");
+            $"UNINSTALL-{timestamp}-{shortId}");
     }
 
     private static void FailWithoutStarting(UninstallExecutionTask task, string reason, DateTimeOffset now)
