@@ -1,4 +1,22 @@
-using System.Windows; using System.Windows.Threading; using Microsoft.Extensions.DependencyInjection; using Microsoft.Extensions.Logging; using SWCleanFix.Core.Analysis; using SWCleanFix.Core.Interfaces; using SWCleanFix.Core.Models; using SWCleanFix.Core.Repair; using SWCleanFix.Core.Residual; using SWCleanFix.Core.Scan; using SWCleanFix.Reporting; using SWCleanFix.Reporting.Diagnostics; using SWCleanFix.Reporting.Logs; using SWCleanFix.Desktop.Services; using SWCleanFix.Desktop.ViewModels; using SWCleanFix.Rules; using SWCleanFix.Updater; using SWCleanFix.Infrastructure;
+using System.Windows;
+using System.Windows.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using SWCleanFix.Core.Analysis;
+using SWCleanFix.Core.Interfaces;
+using SWCleanFix.Core.Models;
+using SWCleanFix.Core.Repair;
+using SWCleanFix.Core.Residual;
+using SWCleanFix.Core.Scan;
+using SWCleanFix.Reporting;
+using SWCleanFix.Reporting.Diagnostics;
+using SWCleanFix.Reporting.Logs;
+using SWCleanFix.Desktop.Services;
+using SWCleanFix.Desktop.ViewModels;
+using SWCleanFix.Rules;
+using SWCleanFix.Updater;
+using SWCleanFix.Infrastructure;
+
 namespace SWCleanFix.Desktop;
 public partial class App : Application
 {
@@ -49,10 +67,10 @@ public partial class App : Application
         services.AddSingleton(updatePreferences);
         services.AddSingleton(productExperience);
         services.AddSingleton(supportMatrix);
-        services.AddSingleton<SWCleanFix.Desktop.Services.IConsumerDialogService, SWCleanFix.Desktop.Services.ConsumerDialogService>();
-        services.AddSingleton<SWCleanFix.Desktop.Services.UninstallProcessPreparationService>();
-        services.AddSingleton<SWCleanFix.Desktop.Services.PendingConsumerActionService>();
-        services.AddSingleton<SWCleanFix.Desktop.Services.WindowsRestartService>();
+        services.AddSingleton<IConsumerDialogService, ConsumerDialogService>();
+        services.AddSingleton<UninstallProcessPreparationService>();
+        services.AddSingleton<PendingConsumerActionService>();
+        services.AddSingleton<WindowsRestartService>();
         services.AddSingleton<IRuleProvider>(provider => new JsonRuleProvider(
             ruleSelection.DirectoryPath,
             provider.GetRequiredService<ILogger<JsonRuleProvider>>(),
@@ -69,14 +87,24 @@ public partial class App : Application
         services.AddSingleton<IResidualExecutionOrchestrator, SWCleanFix.Infrastructure.Repair.ResidualExecutionOrchestrator>();
         services.AddSingleton(new UninstallExecutionOptions { Enabled = true, MaximumPlanAge = TimeSpan.FromMinutes(15) });
         services.AddSWCleanFixReporting();
-        services.AddSingleton<MainViewModel>(); services.AddSingleton<MainWindow>();
+        services.AddSingleton<MainViewModel>();
+        services.AddSingleton<MainWindow>();
         _services = services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true, ValidateOnBuild = true });
         var crashWriter = _services.GetRequiredService<CrashDiagnosticWriter>();
         var applicationVersionText = applicationVersion.ToString(3);
-        DispatcherUnhandledException += (_, args) => { crashWriter.Write(args.Exception, "WPF Dispatcher", applicationVersionText); _services.GetRequiredService<ILogger<App>>().LogCritical(args.Exception, "Unhandled UI exception"); MessageBox.Show("界面发生未处理错误。已在本机生成脱敏崩溃记录；不会自动上传。\n\n" + redactor.Redact(args.Exception.Message), "SWCleanFix", MessageBoxButton.OK, MessageBoxImage.Error); args.Handled = true; };
+        DispatcherUnhandledException += (_, args) =>
+        {
+            crashWriter.Write(args.Exception, "WPF Dispatcher", applicationVersionText);
+            _services.GetRequiredService<ILogger<App>>().LogCritical(args.Exception, "Unhandled UI exception");
+            MessageBox.Show("界面发生未处理错误。已在本机生成脱敏崩溃记录；不会自动上传。\n\n" + redactor.Redact(args.Exception.Message), "SWCleanFix", MessageBoxButton.OK, MessageBoxImage.Error);
+            args.Handled = true;
+        };
         AppDomain.CurrentDomain.UnhandledException += (_, args) => { if (args.ExceptionObject is Exception ex) crashWriter.Write(ex, "AppDomain", applicationVersionText); };
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, args) => { crashWriter.Write(args.Exception, "Unobserved Task", applicationVersionText); args.SetObserved(); };
-        var window = _services.GetRequiredService<MainWindow>(); var viewModel = _services.GetRequiredService<MainViewModel>(); MainWindow = window; window.Show();
+        var window = _services.GetRequiredService<MainWindow>();
+        var viewModel = _services.GetRequiredService<MainViewModel>();
+        MainWindow = window;
+        window.Show();
         viewModel.ResumePendingConsumerActionAsync();
     }
     protected override void OnExit(ExitEventArgs e) { _services?.Dispose(); base.OnExit(e); }

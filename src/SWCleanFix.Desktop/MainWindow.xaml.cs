@@ -1,4 +1,6 @@
-using System.Windows; using SWCleanFix.Desktop.Services; using SWCleanFix.Desktop.ViewModels;
+using System.Windows;
+using SWCleanFix.Desktop.Services;
+using SWCleanFix.Desktop.ViewModels;
 
 namespace SWCleanFix.Desktop;
 
@@ -9,7 +11,8 @@ public partial class MainWindow : Window
     public MainWindow(MainViewModel viewModel, ProductExperienceService productExperience)
     {
         _productExperience = productExperience;
-        InitializeComponent(); DataContext = viewModel;
+        InitializeComponent();
+        DataContext = viewModel;
         Loaded += (_, _) =>
         {
             FitCurrentWorkArea();

@@ -1564,34 +1564,32 @@ public sealed partial class MainViewModel : ViewModelBase
 
         try
         {
-            var execPlan = _riskLockedPlan
-                ?? throw new InvalidOperationException("执行计划尚未锁定。 ");
-            var processSession = _riskReviewSession
+            var reviewSession = _riskReviewSession
                 ?? throw new InvalidOperationException("风险审阅会话不存在。 ");
-            var processPackage = DeserializeReviewPackage(
+            var currentPackage = DeserializeReviewPackage(
                 _riskReviewPackagePath
                 ?? throw new InvalidOperationException("风险审阅包路径不存在。 "));
-            processPackage = processPackage with
+            currentPackage = currentPackage with
             {
-                RemediationRequest = ApplyCurrentRuntimeGates(processPackage.RemediationRequest)
+                RemediationRequest = ApplyCurrentRuntimeGates(currentPackage.RemediationRequest)
             };
-            var session = new DeepRepairExecutionReviewSession(
-                processPackage, Environment.MachineName);
+            var verificationSession = new DeepRepairExecutionReviewSession(
+                currentPackage, Environment.MachineName);
 
-            foreach (var selectedItem in execPlan.Items)
+            foreach (var selectedItem in plan.Items)
             {
-                session.SetSelected(selectedItem.CandidateId, true);
+                verificationSession.SetSelected(selectedItem.CandidateId, true);
             }
 
-            var verifiedPlan = session.LockPlan();
-            if (!string.Equals(verifiedPlan.Fingerprint, execPlan.Fingerprint, StringComparison.Ordinal))
+            var verifiedPlan = verificationSession.LockPlan();
+            if (!string.Equals(verifiedPlan.Fingerprint, plan.Fingerprint, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException("执行前风险审阅包或当前运行状态已变化，必须重新审阅并锁定计划。 ");
             }
 
             foreach (var selectedRow in RiskExecutionRows.Where(item => item.IsSelected))
             {
-                string? packageBackup = processPackage.BackupLocations
+                string? packageBackup = currentPackage.BackupLocations
                     .GetValueOrDefault(selectedRow.CandidateId);
                 if (string.IsNullOrWhiteSpace(packageBackup)
                     || !string.Equals(
@@ -1610,7 +1608,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 }
             }
 
-            var confirmation = processSession.CreateConfirmation(
+            var confirmation = reviewSession.CreateConfirmation(
                 RiskAcknowledged, RiskConfirmationText);
 
             string evidenceDirectory = Path.Combine(
@@ -1623,10 +1621,10 @@ public sealed partial class MainViewModel : ViewModelBase
             {
                 GateRequest = new DeepRepairExecutionGateRequest
                 {
-                    Plan = execPlan,
+                    Plan = plan,
                     Confirmation = confirmation,
-                    CurrentRemediationRequest = processPackage.RemediationRequest,
-                    CurrentEvidenceFingerprint = processPackage.EvidenceFingerprint,
+                    CurrentRemediationRequest = currentPackage.RemediationRequest,
+                    CurrentEvidenceFingerprint = currentPackage.EvidenceFingerprint,
                     CurrentMachineName = Environment.MachineName
                 },
                 EvidenceDirectory = evidenceDirectory
@@ -1634,7 +1632,7 @@ public sealed partial class MainViewModel : ViewModelBase
 
             foreach (var row in RiskExecutionRows.Where(item => item.IsSelected))
             {
-                var planned = execPlan.Items.Single(item => item.CandidateId == row.CandidateId);
+                var planned = plan.Items.Single(item => item.CandidateId == row.CandidateId);
                 var operation = execution.Operations
                     .SingleOrDefault(item => item.OperationId == planned.OperationId);
                 row.ExecutionResult = operation is null
@@ -1924,11 +1922,11 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         var tasks = await _repairTaskManager.ListAsync(CancellationToken.None);
-        bool phase3 = !merged.Any(item => item.IsSolidWorksRelated
+        bool regularUninstallCompleted = !merged.Any(item => item.IsSolidWorksRelated
             && string.Equals(item.DetectedSolidWorksVersion, targetVersion,
                 StringComparison.OrdinalIgnoreCase)
             && item.State is ProductState.Installed or ProductState.Advertised);
-        bool phase4 = tasks.Any(task => task.State is RepairTaskState.Completed
+        bool residualCleanupCompleted = tasks.Any(task => task.State is RepairTaskState.Completed
                 or RepairTaskState.CompletedWithWarnings or RepairTaskState.RolledBack
             && task.Description.Contains(targetVersion, StringComparison.OrdinalIgnoreCase))
             || !scan.Issues.Any(item => item.Version == targetVersion
@@ -1936,8 +1934,8 @@ public sealed partial class MainViewModel : ViewModelBase
         var request = ApplyCurrentRuntimeGates(new MsiRemediationRequest
         {
             TargetVersion = targetVersion,
-            Phase3Completed = phase3,
-            Phase4Completed = phase4,
+            Phase3Completed = regularUninstallCompleted,
+            Phase4Completed = residualCleanupCompleted,
             Candidates = candidates
         });
 

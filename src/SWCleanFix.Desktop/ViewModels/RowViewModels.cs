@@ -1,5 +1,3 @@
-#nullable enable
-
 namespace SWCleanFix.Desktop.ViewModels;
 
 public sealed record RepairTaskRowViewModel(
