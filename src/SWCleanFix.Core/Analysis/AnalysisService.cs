@@ -25,29 +25,29 @@ public sealed class AnalysisService : IAnalysisService
                      .Where(item => item.IsSolidWorksRelated)
                      .DistinctBy(item => item.ProductCode ?? item.Id, StringComparer.OrdinalIgnoreCase))
         {
-            var regularUninstallAvailable = product.State == ProductState.Residual;
+            var installationManagerResidue = product.State == ProductState.Residual;
             var abnormal = product.State is ProductState.Absent or ProductState.Broken;
             result.Issues.Add(new IssueItem
             {
-                Category = regularUninstallAvailable
+                Category = installationManagerResidue
                     ? IssueCategory.RegistryResidue
                     : abnormal
                         ? IssueCategory.InstallationBlocker
                         : IssueCategory.RegularUninstallAvailable,
                 Name = product.DisplayName,
                 Version = product.DetectedSolidWorksVersion ?? product.DisplayVersion,
-                Status = regularUninstallAvailable
+                Status = installationManagerResidue
                     ? "Installation Manager 残留入口"
                     : abnormal
                         ? "安装状态异常"
                         : "安装记录存在",
-                RiskLevel = regularUninstallAvailable ? RiskLevel.Medium : abnormal ? RiskLevel.High : RiskLevel.Low,
-                RecommendedAction = regularUninstallAvailable
+                RiskLevel = installationManagerResidue ? RiskLevel.Medium : abnormal ? RiskLevel.High : RiskLevel.Low,
+                RecommendedAction = installationManagerResidue
                     ? RecommendedAction.Review
                     : abnormal
                         ? product.IsProtected ? RecommendedAction.Preserve : RecommendedAction.Review
                         : RecommendedAction.RegularUninstall,
-                Recommendation = regularUninstallAvailable
+                Recommendation = installationManagerResidue
                     ? "仅报告该卸载入口，不将其视为已安装的 SOLIDWORKS 主程序，也不自动清理。"
                     : abnormal
                         ? product.IsProtected

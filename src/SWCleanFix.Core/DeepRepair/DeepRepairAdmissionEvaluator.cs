@@ -8,7 +8,7 @@ using SWCleanFix.Core.Models;
 
 /// <summary>
 /// 深度修复准入评估器。
-/// 所有候选项都必须经过 Phase 3/4 完成状态、规则库、关键扫描、待重启状态和目标版本等全部阻断门控；
+/// 所有候选项都必须经过正规卸载与残留执行完成状态、规则库、关键扫描、待重启状态和目标版本等全部阻断门控；
 /// 准入不授予任何执行权限。
 /// </summary>
 public sealed class DeepRepairAdmissionEvaluator

@@ -93,8 +93,9 @@ public sealed class DeepRepairExecutionGate
 
     private static bool SameOperations(IEnumerable<string> left, IEnumerable<string> right)
     {
-        var x = left.ToArray(); var y = right.ToArray();
-        return x.Length == x.Distinct(StringComparer.Ordinal).Count() && y.Length == y.Distinct(StringComparer.Ordinal).Count() &&
-            x.OrderBy(value => value, StringComparer.Ordinal).SequenceEqual(y.OrderBy(value => value, StringComparer.Ordinal), StringComparer.Ordinal);
+        var leftIds = left.ToArray();
+        var rightIds = right.ToArray();
+        return leftIds.Length == leftIds.Distinct(StringComparer.Ordinal).Count() && rightIds.Length == rightIds.Distinct(StringComparer.Ordinal).Count() &&
+            leftIds.OrderBy(value => value, StringComparer.Ordinal).SequenceEqual(rightIds.OrderBy(value => value, StringComparer.Ordinal), StringComparer.Ordinal);
     }
 }

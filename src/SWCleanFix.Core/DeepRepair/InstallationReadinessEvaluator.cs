@@ -6,7 +6,7 @@ using SWCleanFix.Core.Models;
 
 namespace SWCleanFix.Core.DeepRepair;
 
-/// <summary>阶段五最终安装就绪门禁。缺失证据不会被视为已证明干净。</summary>
+/// <summary>最终安装就绪门禁。缺失证据不会被视为已证明干净。</summary>
 public sealed class InstallationReadinessEvaluator
 {
     private const string Disclaimer = "安装就绪仅表示当前规则和可读取证据未发现已知阻塞项，不保证第三方安装程序一定成功。";

@@ -90,8 +90,8 @@ public sealed class LockedFileContinuationStateMachine
     private static bool FixedEquals(string? left, string? right)
     {
         if (string.IsNullOrWhiteSpace(left) || string.IsNullOrWhiteSpace(right)) return false;
-        var x = Encoding.UTF8.GetBytes(left.Trim().ToUpperInvariant());
-        var y = Encoding.UTF8.GetBytes(right.Trim().ToUpperInvariant());
-        return x.Length == y.Length && CryptographicOperations.FixedTimeEquals(x, y);
+        var leftBytes = Encoding.UTF8.GetBytes(left.Trim().ToUpperInvariant());
+        var rightBytes = Encoding.UTF8.GetBytes(right.Trim().ToUpperInvariant());
+        return leftBytes.Length == rightBytes.Length && CryptographicOperations.FixedTimeEquals(leftBytes, rightBytes);
     }
 }

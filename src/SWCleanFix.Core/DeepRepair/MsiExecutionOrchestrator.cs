@@ -8,7 +8,7 @@ using SWCleanFix.Core.Models;
 namespace SWCleanFix.Core.DeepRepair;
 
 /// <summary>
-/// 用户显式复选执行的 MSI 修复号编排器。门禁通过后才逐项调用官方批准修复命令。
+/// 用户显式复选执行的 MSI 修复编排器。门禁通过后才逐项调用官方批准修复命令。
 /// </summary>
 public sealed class MsiExecutionOrchestrator : IMsiExecutionOrchestrator, IDisposable
 {

@@ -7,7 +7,7 @@ using SWCleanFix.Core.Models;
 /// 一项为传统 Uninstall 注册表的同一产品可能因同时扫描两个库而重复显示。
 ///
 /// 本类只做来源并集与安全去重，不参与任何扫描纳入/排除判定
-/// （ProductIdentityClassifier 仍是唯一判定者）。
+/// （规则库 IRuleProvider 仍是唯一判定者）。
 /// </summary>
 public sealed record MergedProductInventoryItem(
     InstalledProduct Product,

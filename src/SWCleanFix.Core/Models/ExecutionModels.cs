@@ -11,7 +11,7 @@ public sealed record SystemRestorePointResult(
 public sealed record CommandExecutionRequest(
     string FileName,
     IReadOnlyList<string> Arguments,
-    System.TimeSpan Timeout);
+    TimeSpan Timeout);
 
 public sealed record CommandExecutionResult(
     int ExitCode,

@@ -1,3 +1,5 @@
+using SWCleanFix.Core.Enums;
+
 namespace SWCleanFix.Core.Models;
 
 public sealed class ResidualExecutionReportRequest
@@ -16,7 +18,7 @@ public sealed class ResidualExecutionReport
 {
     public string RunId { get; init; } = string.Empty;
     public string TargetVersion { get; init; } = string.Empty;
-    public SWCleanFix.Core.Enums.ResidualExecutionReportStatus Status { get; init; }
+    public ResidualExecutionReportStatus Status { get; init; }
     public DateTimeOffset CreatedAt { get; init; }
     public bool RescanCompleted { get; init; }
     public bool ProtectedInventoryUnchanged { get; init; }

@@ -35,5 +35,5 @@ public sealed class ResidualPlanRequest
     public bool Phase3GatePassed { get; init; }
     public bool RuleLibraryHealthy { get; init; }
     public bool RebootPending { get; init; }
-    public IReadOnlyList<ResidualCandidate> Candidates { get; init; } = System.Array.Empty<ResidualCandidate>();
+    public IReadOnlyList<ResidualCandidate> Candidates { get; init; } = Array.Empty<ResidualCandidate>();
 }

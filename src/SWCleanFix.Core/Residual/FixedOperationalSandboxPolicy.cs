@@ -1,4 +1,5 @@
-using System.Linq;
+using System.Security.Cryptography;
+
 namespace SWCleanFix.Core.Residual;
 public sealed class FixedOperationalSandboxPolicy
 {
@@ -26,7 +27,7 @@ public sealed class FixedOperationalSandboxPolicy
         if (candidate.ProcessId <= 0 || candidate.ProcessId != expectedProcessId || candidate.StartTimeUtc != expectedStartTimeUtc) throw new InvalidOperationException("进程 PID 或启动时间与批次记录不一致。");
         var path = Normalize(candidate.ExecutablePath);
         if (!string.Equals(path, _trustedProcessPath, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("进程可执行文件路径未经验证。");
-        if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(Convert.FromHexString(candidate.ExecutableSha256), Convert.FromHexString(_trustedProcessHash))) throw new InvalidOperationException("进程可执行文件 SHA256 与批次记录不一致。");
+        if (!CryptographicOperations.FixedTimeEquals(Convert.FromHexString(candidate.ExecutableSha256), Convert.FromHexString(_trustedProcessHash))) throw new InvalidOperationException("进程可执行文件 SHA256 与批次记录不一致。");
         if (!candidate.SignatureTrusted || string.IsNullOrWhiteSpace(candidate.Publisher) || !candidate.Publisher.Contains(_trustedPublisherToken, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("进程签名或发布者未经验证。");
         return path;
     }

@@ -1,4 +1,13 @@
+using SWCleanFix.Core.Enums;
+
 namespace SWCleanFix.Core.Residual;
-using System.Linq;
-public sealed record RegistryResidualRoot(SWCleanFix.Core.Enums.RegistryHiveTarget Hive, SWCleanFix.Core.Enums.RegistryViewTarget View, string KeyPath, string RuleId, SWCleanFix.Core.Enums.ResidualPlanDisposition Disposition, bool IsSensitive, int CandidateCount, IReadOnlyList<string> CandidateIds, string Reason) { public string RegistryPath => (Hive == Enums.RegistryHiveTarget.CurrentUser ? "HKCU" : "HKLM") + "\\" + KeyPath; }
-public sealed record RegistryResidualRootPlan(string TargetVersion, SWCleanFix.Core.Enums.ResidualPlanStatus Status, IReadOnlyList<string> BlockingReasons, IReadOnlyList<RegistryResidualRoot> Roots) { public IReadOnlyList<RegistryResidualRoot> ExecutionRoots => Roots.Where(item => item.Disposition == Enums.ResidualPlanDisposition.Quarantine).ToArray(); }
+
+public sealed record RegistryResidualRoot(RegistryHiveTarget Hive, RegistryViewTarget View, string KeyPath, string RuleId, ResidualPlanDisposition Disposition, bool IsSensitive, int CandidateCount, IReadOnlyList<string> CandidateIds, string Reason)
+{
+    public string RegistryPath => (Hive == RegistryHiveTarget.CurrentUser ? "HKCU" : "HKLM") + "\\" + KeyPath;
+}
+
+public sealed record RegistryResidualRootPlan(string TargetVersion, ResidualPlanStatus Status, IReadOnlyList<string> BlockingReasons, IReadOnlyList<RegistryResidualRoot> Roots)
+{
+    public IReadOnlyList<RegistryResidualRoot> ExecutionRoots => Roots.Where(item => item.Disposition == ResidualPlanDisposition.Quarantine).ToArray();
+}

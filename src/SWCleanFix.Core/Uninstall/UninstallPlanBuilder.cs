@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using SWCleanFix.Core.Enums;
 using SWCleanFix.Core.Interfaces;
 using SWCleanFix.Core.Models;
@@ -245,10 +246,10 @@ public sealed class UninstallPlanBuilder : IUninstallPlanBuilder
             return false;
         }
 
-        return System.Text.RegularExpressions.Regex.IsMatch(
+        return Regex.IsMatch(
             product.DisplayName.Trim(),
-            "^SOLIDWORKS\\s+" + System.Text.RegularExpressions.Regex.Escape(targetVersion) + "(?:\\s+SP[\\d.]+)?$",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+            "^SOLIDWORKS\\s+" + Regex.Escape(targetVersion) + "(?:\\s+SP[\\d.]+)?$",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 
     private static UninstallComponentRole DetectRole(InstalledProduct product)
