@@ -136,7 +136,7 @@ public sealed class JsonHtmlReportService : IReportService {
 
     private static void AppendRegistry(StringBuilder html, ScanResult result) {
         html.Append("<section class='card'><h2>注册表</h2><div class='scroll'><table><tr><th>位置</th><th>值名</th><th>类型</th><th>值</th><th>版本</th><th>风险</th><th>保护</th></tr>");
-        foreach (var item in result.RegistryItems) html.Append($"<tr><td><code>{E(item.Hive)} ({E(item.View)})\\{E(item.KeyPath)}</code></td><td>{E(item.ValueName)}</td><td>{E(item.ValueType)}</td><td><code>{E(item.IsValueRedacted ? "[REDACTED]" : FormatValue(item.ValueData))}</code></td><td>{E(item.DetectedVersion)}</td><td>{E(item.RiskLevel.ToString())}</td><td>{(item.IsProtected ? "是" : "否")}</td></tr>");
+        foreach (var item in result.RegistryItems) html.Append($"<tr><td><code>{E(item.Hive)} ({E(item.View)})\\{E(item.KeyPath)}</code></td><td>{E(item.ValueName)}</td><td>{E(item.ValueType)}</td><td><code>{E(item.IsValueRedacted ? SensitiveDataPolicy.RedactedValue : FormatValue(item.ValueData))}</code></td><td>{E(item.DetectedVersion)}</td><td>{E(item.RiskLevel.ToString())}</td><td>{(item.IsProtected ? "是" : "否")}</td></tr>");
         html.Append("</table></div></section>");
     }
 
@@ -175,7 +175,7 @@ public sealed class JsonHtmlReportService : IReportService {
                      item.ValueType is not null &&
                      (item.IsValueRedacted ||
                       SensitiveDataPolicy.ShouldRedactRegistryValue(item.KeyPath, item.ValueName)))) {
-            item.ValueData = "[REDACTED]";
+            item.ValueData = SensitiveDataPolicy.RedactedValue;
             item.IsValueRedacted = true;
             if (!item.Evidence.Contains(
                     "报告输出已应用敏感值脱敏",
