@@ -5,6 +5,7 @@ using System.Text.Json.Serialization;
 using SWCleanFix.Core.Enums;
 using SWCleanFix.Core.Models;
 using SWCleanFix.Core.Residual;
+using SWCleanFix.Infrastructure.Repair;
 using System.Collections.Generic;
 
 namespace SWCleanFix.Infrastructure.DeepRepair;
@@ -246,7 +247,7 @@ public sealed class Phase4CompletionEvidenceValidator
     private static bool BackupContainsOnlyRoot(string path, RegistryResidualRoot root)
     {
         using var reader = new StreamReader(path, detectEncodingFromByteOrderMarks: true);
-        if (!string.Equals(reader.ReadLine(), "Windows Registry Editor Version 5.00", StringComparison.Ordinal)) return false;
+        if (!string.Equals(reader.ReadLine(), RegistryBackupService.RegistryFileHeader, StringComparison.Ordinal)) return false;
         var expectedRoot = root.Hive == RegistryHiveTarget.CurrentUser
             ? "HKEY_CURRENT_USER\\" + root.KeyPath
             : "HKEY_LOCAL_MACHINE\\" + root.KeyPath;

@@ -95,7 +95,7 @@ public sealed class SolidWorksRegistryScanner : IRegistryScanner
             {
                 var kind = key.GetValueKind(valueName).ToString();
                 var isValueRedacted = SensitiveDataPolicy.ShouldRedactRegistryValue(keyPath, valueName);
-                var value = isValueRedacted ? "[REDACTED]" : key.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                var value = isValueRedacted ? SensitiveDataPolicy.RedactedValue : key.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 items.Add(CreateItem(root, keyPath, valueName, kind, value, isValueRedacted));
             }
             catch (Exception ex) when (ex is SecurityException or UnauthorizedAccessException or IOException)

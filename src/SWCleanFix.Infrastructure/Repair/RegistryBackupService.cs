@@ -12,7 +12,7 @@ namespace SWCleanFix.Infrastructure.Repair;
 /// </summary>
 public sealed class RegistryBackupService : IRegistryBackupService
 {
-    private const string RegistryFileHeader = "Windows Registry Editor Version 5.00";
+    internal const string RegistryFileHeader = "Windows Registry Editor Version 5.00";
     private readonly IRepairTaskManager _taskManager;
     private readonly IRepairRuntimeGuard _runtimeGuard;
     private readonly ICommandRunner _commandRunner;

@@ -152,7 +152,7 @@ public sealed class RegistryDeleteService : IRegistryDeleteService
         var rootFound = content
             .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
             .Any(line => string.Equals(line.Trim(), exportedRoot, StringComparison.OrdinalIgnoreCase));
-        if (!string.Equals(header, "Windows Registry Editor Version 5.00", StringComparison.Ordinal)
+        if (!string.Equals(header, RegistryBackupService.RegistryFileHeader, StringComparison.Ordinal)
             || !rootFound)
             throw new InvalidDataException("删除前注册表备份文件头或目标根键校验失败。");
     }

@@ -98,7 +98,7 @@ public sealed partial class RegistryRollbackService : IRegistryRollbackService
         stream.Position = 0;
         using var reader = new StreamReader(stream, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
         var header = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
-        if (!string.Equals(header, "Windows Registry Editor Version 5.00", StringComparison.Ordinal))
+        if (!string.Equals(header, RegistryBackupService.RegistryFileHeader, StringComparison.Ordinal))
             throw new InvalidDataException("注册表备份文件头校验失败，禁止导入。");
     }
 
