@@ -1,7 +1,7 @@
 namespace SWCleanFix.Core.Models;
 
 /// <summary>
-/// Bound params for <c>lockedfiles-resume</c>.
+/// Inputs checked before a locked-file continuation task resumes.
 /// </summary>
 public sealed record LockedFileResumeRequest(
     string? ExpectedPlanFingerprint,
