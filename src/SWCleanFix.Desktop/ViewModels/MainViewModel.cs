@@ -2146,7 +2146,8 @@ public sealed partial class MainViewModel : ViewModelBase
         set
         {
             if (!SetProperty(ref _selectedRepairTask, value)) return;
-            RollbackConfirmationText = string.Empty; RollbackAcknowledged = false;
+            RollbackConfirmationText = string.Empty;
+            RollbackAcknowledged = false;
             OnPropertyChanged(nameof(RollbackRequiredConfirmationText));
             RollbackRepairTaskCommand.RaiseCanExecuteChanged();
         }
@@ -2180,10 +2181,12 @@ public sealed partial class MainViewModel : ViewModelBase
         if (!_dialogs.Confirm("确认恢复", "软件将使用已校验的备份恢复此任务处理过的文件和注册表。现有冲突文件不会被覆盖。\n\n是否继续恢复？",
             MessageBoxImage.Question))
         {
-            RepairRecordsStatus = "已取消恢复，没有修改任何内容。"; return;
+            RepairRecordsStatus = "已取消恢复，没有修改任何内容。";
+            return;
         }
         RollbackConfirmationText = $"ROLLBACK {taskId}";
-        RollbackAcknowledged = true; _isRollbackBusy = true;
+        RollbackAcknowledged = true;
+        _isRollbackBusy = true;
         RollbackRepairTaskCommand.RaiseCanExecuteChanged();
         try
         {
@@ -2222,8 +2225,10 @@ public sealed partial class MainViewModel : ViewModelBase
         }
         finally
         {
-            RollbackConfirmationText = string.Empty; RollbackAcknowledged = false;
-            _isRollbackBusy = false; RollbackRepairTaskCommand.RaiseCanExecuteChanged();
+            RollbackConfirmationText = string.Empty;
+            RollbackAcknowledged = false;
+            _isRollbackBusy = false;
+            RollbackRepairTaskCommand.RaiseCanExecuteChanged();
         }
     }
 
