@@ -92,11 +92,11 @@ public sealed class ProtectedDataScanner : IProtectedDataScanner
         switch (value)
         {
             case string text:
-                if (LooksLikeAbsolutePath(text)) yield return text.Trim().Trim('"');
+                if (LooksLikeAbsolutePath(text.Trim().Trim('"'))) yield return text.Trim().Trim('"');
                 yield break;
             case string[] values:
-                foreach (var candidate in values.Where(LooksLikeAbsolutePath))
-                    yield return candidate.Trim().Trim('"');
+                foreach (var candidate in values.Select(path => path.Trim().Trim('"')).Where(LooksLikeAbsolutePath))
+                    yield return candidate;
                 break;
         }
     }
