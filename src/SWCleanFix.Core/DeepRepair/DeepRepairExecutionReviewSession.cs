@@ -11,6 +11,7 @@ public sealed class DeepRepairExecutionReviewSession
 {
     private readonly DeepRepairExecutionReviewPackage _package;
     private readonly string _machineName;
+    private readonly MsiRemediationEvaluator _evaluator;
     private readonly DeepRepairExecutionPlanBuilder _planBuilder;
     private readonly HashSet<string> _selectedCandidateIds = new(StringComparer.Ordinal);
 
@@ -28,7 +29,7 @@ public sealed class DeepRepairExecutionReviewSession
 
         _package = package;
         _machineName = machineName.Trim();
-        var resolvedEvaluator = evaluator ?? new MsiRemediationEvaluator();
+        var resolvedEvaluator = _evaluator = evaluator ?? new MsiRemediationEvaluator();
         _planBuilder = new DeepRepairExecutionPlanBuilder(resolvedEvaluator);
         var msiPlan = resolvedEvaluator.Evaluate(package.RemediationRequest);
         Items = msiPlan.Items
@@ -98,7 +99,7 @@ public sealed class DeepRepairExecutionReviewSession
             ValidateBackupLocation(candidateId, backupLocation);
         }
 
-        var msiPlan = new MsiRemediationEvaluator().Evaluate(_package.RemediationRequest);
+        var msiPlan = _evaluator.Evaluate(_package.RemediationRequest);
         var plan = _planBuilder.Build(new DeepRepairExecutionPlanRequest
         {
             TargetVersion = _package.RemediationRequest.TargetVersion,
