@@ -34,7 +34,7 @@ public sealed class PendingConsumerActionService
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
         {
-            try { File.Delete(_path); } catch (IOException) { /* 记录损坏且正被其他进程打开时，下一次启动继续跳过。 */ }
+            try { File.Delete(_path); } catch (Exception deleteException) when (deleteException is IOException or UnauthorizedAccessException) { /* 记录损坏且正被其他进程打开时，下一次启动继续跳过。 */ }
             return null;
         }
     }

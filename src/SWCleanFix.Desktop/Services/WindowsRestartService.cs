@@ -8,7 +8,7 @@ public sealed class WindowsRestartService
     public void Restart()
     {
         var shutdown = Path.Combine(Environment.SystemDirectory, "shutdown.exe");
-        var process = Process.Start(new ProcessStartInfo
+        using var process = Process.Start(new ProcessStartInfo
         {
             FileName = shutdown,
             Arguments = "/r /t 5 /d p:4:1 /c \"SWCleanFix 将在重新登录后恢复卸载准备\"",

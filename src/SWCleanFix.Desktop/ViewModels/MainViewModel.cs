@@ -100,6 +100,11 @@ public sealed partial class MainViewModel : ViewModelBase
         StatusTitle = "正在恢复安全卸载";
         StatusMessage = "电脑已重新启动，正在自动重新扫描并恢复卸载准备。";
         await StartScanAsync();
+        if (_scanResult is null)
+        {
+            return;
+        }
+
         var restored = TargetVersions.FirstOrDefault(item =>
             string.Equals(
                 item,
@@ -1248,7 +1253,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
         catch (Exception exception) when (
             exception is IOException || exception is UnauthorizedAccessException
-                                      || exception is JsonException)
+                                      || exception is JsonException || exception is InvalidDataException)
         {
             ResidualExecutionStatus = $"读取执行报告失败：{exception.Message}";
         }
@@ -1425,7 +1430,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
         catch (Exception exception) when (
             exception is IOException || exception is UnauthorizedAccessException
-                                      || exception is JsonException)
+                                      || exception is JsonException || exception is InvalidDataException)
         {
             InstallationReadinessStatus = "读取安装就绪报告失败：" + exception.Message;
             FinalReadinessConclusion = "读取失败";
@@ -1847,7 +1852,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 "Opened local document: " + Path.GetFileName(path));
         }
         catch (Exception exception) when (exception is IOException
-            or UnauthorizedAccessException or InvalidOperationException)
+            or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception)
         {
             ProductExperienceStatus = _productExperience.Text(
                 "无法打开本地文档：" + exception.Message,
@@ -2413,6 +2418,12 @@ public sealed partial class MainViewModel : ViewModelBase
 
             UninstallPlanStatus = "环境准备完成，正在自动重新扫描并刷新卸载计划……";
             await StartScanAsync();
+            if (_scanResult is null)
+            {
+                UninstallPlanStatus = $"重新扫描未完成（{StatusTitle}），未执行任何卸载。请重新扫描后再试。";
+                return;
+            }
+
             var targetMatch = TargetVersions.FirstOrDefault(item =>
                 string.Equals(item, targetVersion, StringComparison.OrdinalIgnoreCase));
             if (targetMatch is null)
