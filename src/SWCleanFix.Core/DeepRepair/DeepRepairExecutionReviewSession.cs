@@ -29,9 +29,9 @@ public sealed class DeepRepairExecutionReviewSession
 
         _package = package;
         _machineName = machineName.Trim();
-        var resolvedEvaluator = _evaluator = evaluator ?? new MsiRemediationEvaluator();
-        _planBuilder = new DeepRepairExecutionPlanBuilder(resolvedEvaluator);
-        var msiPlan = resolvedEvaluator.Evaluate(package.RemediationRequest);
+        _evaluator = evaluator ?? new MsiRemediationEvaluator();
+        _planBuilder = new DeepRepairExecutionPlanBuilder(_evaluator);
+        var msiPlan = _evaluator.Evaluate(package.RemediationRequest);
         Items = msiPlan.Items
             .Select(item => new DeepRepairExecutionReviewItem(
                 item.CandidateId,
