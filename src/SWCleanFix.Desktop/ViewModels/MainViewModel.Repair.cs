@@ -126,8 +126,9 @@ public sealed partial class MainViewModel
 
             await StartScanAsync();
             RefreshResidualExecutionReport();
-            ResidualPlanStatus =
-                $"残留清理已完成并重新扫描：{result.Report.Status}；任务 {result.TaskId}。证据：{result.EvidenceDirectory}";
+            ResidualPlanStatus = _scanResult is null
+                ? $"残留清理已完成，但重新扫描未完成（{StatusTitle}）：{result.Report.Status}；任务 {result.TaskId}。证据：{result.EvidenceDirectory}"
+                : $"残留清理已完成并重新扫描：{result.Report.Status}；任务 {result.TaskId}。证据：{result.EvidenceDirectory}";
         }
         catch (OperationCanceledException)
         {

@@ -2219,7 +2219,9 @@ public sealed partial class MainViewModel : ViewModelBase
             RepairRecordsStatus = $"任务 {taskId} 已完成回滚；正在刷新记录。";
             await RefreshRepairRecordsAsync();
             await StartScanAsync();
-            RepairRecordsStatus = $"任务 {taskId} 已回滚并完成复扫。";
+            RepairRecordsStatus = _scanResult is null
+                ? $"任务 {taskId} 已回滚，但复扫未完成（{StatusTitle}）。"
+                : $"任务 {taskId} 已回滚并完成复扫。";
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
             or InvalidDataException or InvalidOperationException)
@@ -2477,7 +2479,9 @@ public sealed partial class MainViewModel : ViewModelBase
             if (result.Task?.Status == UninstallExecutionTaskStatus.Completed)
             {
                 await StartScanAsync();
-                UninstallPlanStatus = $"卸载已完成并重新扫描。证据：{result.EvidenceDirectory}";
+                UninstallPlanStatus = _scanResult is null
+                    ? $"卸载已完成，但重新扫描未完成（{StatusTitle}）。证据：{result.EvidenceDirectory}"
+                    : $"卸载已完成并重新扫描。证据：{result.EvidenceDirectory}";
             }
             else
             {
