@@ -92,7 +92,8 @@ public sealed class ProtectedDataScanner : IProtectedDataScanner
         switch (value)
         {
             case string text:
-                if (LooksLikeAbsolutePath(text.Trim().Trim('"'))) yield return text.Trim().Trim('"');
+                var trimmed = text.Trim().Trim('"');
+                if (LooksLikeAbsolutePath(trimmed)) yield return trimmed;
                 yield break;
             case string[] values:
                 foreach (var candidate in values.Select(path => path.Trim().Trim('"')).Where(LooksLikeAbsolutePath))
